@@ -1,0 +1,81 @@
+using CDXCore.Interfaces;
+using CDXCore.Models;
+using CDXCore.Samples.Tasks;
+
+namespace CDXCore.Samples.Diagnostics
+{
+    /// <summary>
+    /// Aggregates task responses for one diagnostic run. OverallResult is computed on every read by
+    /// scanning the responses in order.
+    /// </summary>
+    public class SampleDiagnosis : IDiagnosis
+    {
+        private readonly IList<ITaskResponse> _taskResponses;
+        private readonly StatusId _overallResult;
+        public ITaskResponse? _overallResponse;
+        public SampleDiagnosis(IList<ITaskResponse>? keyValuePairs, ITaskMetaData diagMetaData)
+        {
+            // A null list is scanned as empty, giving NoIssuesDetected, while TaskResponses below
+            // still exposes the null as passed.
+            _taskResponses = keyValuePairs ?? new List<ITaskResponse>();
+            TaskResponses = keyValuePairs;
+            DiagnosticMetaData = diagMetaData;
+        }
+        public StatusId OverallResult { get { return IsIssueFound(); } }
+
+        private int _resultCode = -1;
+
+        public int OverallResultCode { get { return _resultCode; } }
+
+        public ITaskResponse? OverallDiagnosticResponse { get { return _overallResponse; } }
+
+        public ITaskMetaData DiagnosticMetaData { get; }
+
+        public IList<ITaskResponse> TaskResponses { get; }
+
+        /// <summary>
+        /// Stops at the first IssueDetected response, so later responses never affect the result or
+        /// the result code.
+        /// </summary>
+        private StatusId IsIssueFound()
+        {
+            foreach (ITaskResponse item in _taskResponses)
+            {
+                if (item.StatusId == StatusId.IssueDetected)
+                {
+                    // return the first one found
+                    if (item.TaskMetaData.TaskName == "Sample Interactive Task")
+                    {
+                        // OverallResultCode stays -1 until OverallResult has been read at least
+                        // once and this exact name and code were matched.
+                        if (item.ResultCode == 123456789)
+                        {
+                            _resultCode = 808123456;
+                        }
+                    }
+                    return StatusId.IssueDetected;
+                    
+                }
+            }
+
+            return StatusId.NoIssuesDetected;
+        }
+
+
+    }
+
+    public class SampleDiagnosticMetaData : ITaskMetaData
+        {
+            public string TaskName => "Sample Diagnostic Task";
+
+            public string TaskDescription => "A sample diagnostic task for demonstration purposes.";
+
+            /// <summary>
+            /// A new Guid is generated on every read, so two reads of TaskGuid on the same instance
+            /// never compare equal.
+            /// </summary>
+            public Guid TaskGuid => Guid.NewGuid();
+
+            public Version TaskVersion => new Version("1.0.0");
+    }
+}

@@ -1,0 +1,9 @@
+using CDXCore;
+using CDXCore.Interfaces;
+
+namespace CDXCore.Samples.Utilities
+{
+    internal partial class FakeFusionDeviceCollector : IDeviceCollector
+    {
+    }
+}
