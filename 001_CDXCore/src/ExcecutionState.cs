@@ -39,6 +39,13 @@ namespace CDXCore
         /// <summary>
         /// 	Diagnostic aborted due to issue in Check Status method.
         /// </summary>
-		Aborted
+		Aborted,
+		Paused,
+		Faulted,
+		Skipped,
+		COMPLETE,
+		CANCELLED,
+		ERROR,
+		EXECUTING
     }
 }

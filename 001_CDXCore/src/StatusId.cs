@@ -18,6 +18,21 @@ namespace CDXCore
         Success,
         Failure,
         Cancelled,
-        Warning
+        Warning,
+        Pass,
+        success,
+        userAbortedTest,
+        userPausedTest,
+        testError,
+        Skipped,
+        Failed,
+        Error,
+        ExecutionError,
+        Completed,
+        TimedOut,
+        RuntimeError,
+        Started,
+        Default,
+        Fail
     }
 }

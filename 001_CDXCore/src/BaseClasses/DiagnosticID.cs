@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.Extensions.Logging;
-using System.Diagnostics.Eventing.Reader;
 using CDXCore.Interfaces;
 
 namespace CDXCore.BaseClasses

@@ -4,6 +4,7 @@ using CDXCore.Samples.Diagnostics;
 using CDXCore.Samples.Factories;
 using CDXCore.Samples.Tasks;
 using CDXCore.Samples.Utilities;
+using CDXCore.Util.WindiagEncoder;
 using Microsoft.Extensions.Logging;
 
 namespace CDXCore.Samples.Diagnostics

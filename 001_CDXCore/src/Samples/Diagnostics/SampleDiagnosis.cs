@@ -1,5 +1,4 @@
 using CDXCore.Interfaces;
-using CDXCore.Models;
 using CDXCore.Samples.Tasks;
 
 namespace CDXCore.Samples.Diagnostics

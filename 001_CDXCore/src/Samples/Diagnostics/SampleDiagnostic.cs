@@ -3,11 +3,6 @@ using CDXCore.Samples.Tasks;
 
 namespace CDXCore.Samples.Diagnostics
 {
-    public interface IGetAddtionalTasks
-    {
-        Task<IList<string>?> VerifyUserWantsToRunTasks(string message);
-    }
-
     internal partial class SampleDiagnostic : ICDXDiagnostic<SampleDiagnosis, SampleDiagnosis, SampleDiagnosticMetaData>
     {
         /// <summary>

@@ -1,5 +1,4 @@
 using CDXCore.Interfaces;
-using CDXCore.Models;
 
 namespace CDXCore.Samples.Diagnostics
 {

@@ -1,21 +1,11 @@
 using CDXCore.Interfaces;
-using CDXCore.Components.TaskOrchestration;
 using CDXCore.Samples.Diagnostics;
 using CDXCore.Samples.Utilities;
 using CDXCore.Samples.Tasks;
 using CDXCore.Samples.Factories;
 using Microsoft.Extensions.Logging;
 using CDXCore.BaseClasses;
-using CDXCore.Resources;
 using CDXCore;
-using CDXCore.DiagnosticComponents.Logging;
-using CDXCore.Components.WinDiagsEvent;
-using CDXCore.DiagnosticComponents.Util;
-using CDXCore.DiagnosticComponents;
-using CDXCore.Components.Base;
-using CDXCore.Components.TaskOrchestration.ProtectedLogic;
-using CDXCore.Plugins.TaskLogic;
-using CDXCore.Resources.Mappers;
 using System;
 using System.Threading.Tasks;
 

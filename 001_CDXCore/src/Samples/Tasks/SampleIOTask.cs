@@ -1,6 +1,5 @@
 using CDXCore.BaseClasses;
 using CDXCore.Interfaces;
-using CDXCore.Components.TaskOrchestration;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -19,7 +19,7 @@ namespace CDXCore.Samples.Tasks
         {
             // Runs the three prompts on a pool thread so the caller is not blocked while waiting
             // for user input.
-            return Task.Run(async () =>
+            return Task.Run<ITaskResponse>(async () =>
             {
                 DateTime startTime = DateTime.UtcNow;
                 // Filled as each prompt answers, so a failure response still carries the answers

@@ -1,0 +1,75 @@
+using System.Reflection;
+using HP.Vision.Utils.Logging;
+
+namespace CDXHost;
+
+/// <summary>
+/// Plays the host program's part: one verb a job, each printing progress and its result.
+/// Ctrl+C cancels a running task.
+/// </summary>
+public static partial class Program
+{
+    public static readonly ConsoleLogger Logger = new();
+
+    public static async Task<int> Main(string[] args)
+    {
+        using var cts = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            cts.Cancel();
+        };
+        string[] rest = args.Skip(1).ToArray();
+        Task? run = args.FirstOrDefault() switch
+        {
+            "map-code" => MapCode(rest),
+            "ids" => Ids(rest),
+            "telemetry" => Telemetry(),
+            "samples" => Samples(),
+            _ => null
+        };
+        if (run == null)
+        {
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples)");
+            return 2;
+        }
+        await run;
+        return 0;
+    }
+
+    /// <summary>
+    /// Prints each progress report as it comes, on the reporting thread.
+    /// </summary>
+    public sealed class ConsoleProgress : IProgress<int>
+    {
+        public void Report(int value) => Console.WriteLine($"progress {value}%");
+    }
+
+    /// <summary>
+    /// Prints the public properties of an object, one line each, nested objects indented.
+    /// </summary>
+    public static void Print(object? value, string indent = "")
+    {
+        if (value == null)
+        {
+            return;
+        }
+        foreach (PropertyInfo property in value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+        {
+            object? item = property.GetValue(value);
+            if (item == null || item is string || item.GetType().IsPrimitive || item is DateTime || item is Guid || item is Version || item.GetType().IsEnum)
+            {
+                Console.WriteLine($"{indent}{property.Name}: {item}");
+            }
+            else if (item is System.Collections.IEnumerable list)
+            {
+                Console.WriteLine($"{indent}{property.Name}: [{string.Join(", ", list.Cast<object>())}]");
+            }
+            else
+            {
+                Console.WriteLine($"{indent}{property.Name}:");
+                Print(item, indent + "  ");
+            }
+        }
+    }
+}
