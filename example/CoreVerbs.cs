@@ -1,6 +1,8 @@
 using CDXCore;
 using CDXCore.BaseClasses;
+using CDXCore.HardwareDetection;
 using CDXCore.Interfaces;
+using CDXCore.PowerTransitionDetection;
 using CDXCore.Samples.PartnerClient;
 using CDXCore.Util.WindiagEncoder;
 using Microsoft.Extensions.Logging;
@@ -75,6 +77,9 @@ public static partial class Program
         (TaskResponse response, DiagnosticID id) = await NewResponseWithIds(226995701, "", false);
         var entry = new EventEntry135(response, new AppMetaData(), new SystemInformation(), id);
         Console.Write(entry.GetPayload());
+        OverallResult written = await new EventWriter().WriteEventAsync(entry.GetPayload());
+        string? folder = Environment.GetEnvironmentVariable("CDX_EVENTLOG_DIR");
+        Console.WriteLine($"EventWriter: {written}, to {Path.Combine(string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "CDXEventLog") : folder, "Application.log")}");
     }
 
     private static async Task Samples()
@@ -82,5 +87,33 @@ public static partial class Program
         Console.WriteLine($"RunCDXDiagnosticA: {await new SampleCaller().RunCDXDiagnosticA()}");
         CDXResult result = await new SureCheckSampleCaller().RunBatteryDiagnostic();
         Console.WriteLine($"RunBatteryDiagnostic: passed {result.isPassed}, DiagID '{result.DiagID}', PassID '{result.PassID}', FailureID '{result.FailureID}', additional info {string.Join(", ", result.additionalInfo.Select(i => $"{i.Key}={i.Value}"))}");
+    }
+
+    private static Task Devices()
+    {
+        foreach (DeviceInfo device in new DeviceEnumerator(Logger).GetAllDevices())
+        {
+            Console.WriteLine($"{device.Name} | {device.Type} | {device.DUID}");
+        }
+        return Task.CompletedTask;
+    }
+
+    private static async Task Watch(string[] args, CancellationToken token)
+    {
+        using var watcher = new DeviceWatcher(Logger);
+        watcher.DeviceChanges += () => Console.WriteLine($"{DateTime.Now:HH:mm:ss} devices changed");
+        watcher.Start();
+        await Task.Delay(TimeSpan.FromSeconds(double.Parse(args[0])), token).ContinueWith(_ => { });
+        watcher.Stop();
+        Console.WriteLine("watcher stopped");
+    }
+
+    private static async Task Power(string[] args, CancellationTokenSource cts)
+    {
+        using var monitor = new PowerStateMonitor();
+        monitor.LinkCancellationSource(cts);
+        Console.WriteLine($"watching for {args[0]} s; kill -USR1 {Environment.ProcessId} suspends, kill -USR2 {Environment.ProcessId} resumes");
+        await Task.Delay(TimeSpan.FromSeconds(double.Parse(args[0])), cts.Token).ContinueWith(_ => { });
+        Console.WriteLine($"transition detected: {monitor.WasTransitionDetected}, suspended at {monitor.SuspendedAtUtc:O}, resumed at {monitor.ResumedAtUtc:O}, token cancelled: {cts.IsCancellationRequested}");
     }
 }

@@ -26,11 +26,14 @@ public static partial class Program
             "ids" => Ids(rest),
             "telemetry" => Telemetry(),
             "samples" => Samples(),
+            "devices" => Devices(),
+            "watch" => Watch(rest, cts.Token),
+            "power" => Power(rest, cts),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power)");
             return 2;
         }
         await run;
