@@ -1,4 +1,6 @@
 using System.Reflection;
+using CDXCore.Interfaces;
+using Hp.Bridge.Client.BusinessLogic.CpuBL.Data;
 using HP.Vision.Utils.Logging;
 
 namespace CDXHost;
@@ -29,15 +31,29 @@ public static partial class Program
             "devices" => Devices(),
             "watch" => Watch(rest, cts.Token),
             "power" => Power(rest, cts),
+            "cpu-stress" => Run(new SydeZo.CPUStressTaskFactory().GetTask(Logger), new CPUStressTestInput { coreCount = int.Parse(rest[0]), stressSeconds = int.Parse(rest[1]) }, cts.Token),
+            "cpu-extended" => Run(new SydeZo.CPUExtendedStressTaskFactory().GetTask(Logger), new CPUStressTestInput { coreCount = int.Parse(rest[0]), stressSeconds = int.Parse(rest[1]) }, cts.Token),
+            "cpu-speed" => Run(new SydeZo.CPUSpeedTaskFactory().GetTask(Logger), new CPUSpeedTestInput { coreCount = int.Parse(rest[0]) }, cts.Token),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed)");
             return 2;
         }
         await run;
         return 0;
+    }
+
+    /// <summary>
+    /// Runs a plug-in's task with printed progress, then prints its response.
+    /// </summary>
+    private static async Task Run<TInput, TOutput>(ICDXTask<TInput, TOutput, ITaskMetaData> task, TInput input, CancellationToken token)
+        where TInput : class
+        where TOutput : ITaskResponse
+    {
+        Console.WriteLine($"{task.MetaData.TaskName}: {task.MetaData.TaskDescription}");
+        Print(await task.ExecuteAsync(token, new ConsoleProgress(), input));
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using HP.Vision.Utils.Logging;
-using CDXCore.Serialization;
 using CDXCore;
 using CDXCore.Interfaces;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using HP.Vision.Utils.Logging;
-using CDXCore.Serialization;
 using CDXCore;
 using CDXCore.Interfaces;
 using System.Threading.Tasks;
