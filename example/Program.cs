@@ -1,6 +1,7 @@
 using System.Reflection;
 using CDXCore.Interfaces;
 using Hp.Bridge.Client.BusinessLogic.CpuBL.Data;
+using Hp.Bridge.Client.BusinessLogic.VideoBL;
 using HP.Vision.Utils.Logging;
 
 namespace CDXHost;
@@ -34,11 +35,13 @@ public static partial class Program
             "cpu-stress" => Run(new SydeZo.CPUStressTaskFactory().GetTask(Logger), new CPUStressTestInput { coreCount = int.Parse(rest[0]), stressSeconds = int.Parse(rest[1]) }, cts.Token),
             "cpu-extended" => Run(new SydeZo.CPUExtendedStressTaskFactory().GetTask(Logger), new CPUStressTestInput { coreCount = int.Parse(rest[0]), stressSeconds = int.Parse(rest[1]) }, cts.Token),
             "cpu-speed" => Run(new SydeZo.CPUSpeedTaskFactory().GetTask(Logger), new CPUSpeedTestInput { coreCount = int.Parse(rest[0]) }, cts.Token),
+            "gpu-stress" => Run(new BrataLio.GPUStressTaskFactory().GetTask(Logger), new GPUStressTestInput { stressSeconds = int.Parse(rest[0]), graphicsName = rest.ElementAtOrDefault(1) }, cts.Token),
+            "video-memory" => Run(new BrataLio.VideoMemoryTaskFactory().GetTask(Logger), new object(), cts.Token),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory)");
             return 2;
         }
         await run;

@@ -112,6 +112,16 @@ int json_has(const char *json, const char *key)
     return find_value(json, key) != NULL;
 }
 
+int json_bool(const char *json, const char *key, int fallback)
+{
+    const char *value = find_value(json, key);
+    if (value == NULL)
+    {
+        return fallback;
+    }
+    return strncmp(value, "true", 4) == 0 || json_number(json, key, 0) != 0;
+}
+
 double json_number(const char *json, const char *key, double fallback)
 {
     const char *value = find_value(json, key);

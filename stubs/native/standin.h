@@ -21,6 +21,9 @@ double json_number(const char *json, const char *key, double fallback);
 /* The string under key, unescaped into out (size bytes); fallback when absent. */
 const char *json_string(const char *json, const char *key, char *out, size_t size, const char *fallback);
 
+/* Whether the value under key is true (or a nonzero number); fallback when absent. */
+int json_bool(const char *json, const char *key, int fallback);
+
 /* Whether the key is in json at all. */
 int json_has(const char *json, const char *key);
 
