@@ -2,6 +2,8 @@ using System.Reflection;
 using CDXCore.Interfaces;
 using Hp.Bridge.Client.BusinessLogic.CpuBL.Data;
 using Hp.Bridge.Client.BusinessLogic.VideoBL;
+using Hp.Bridge.Client.BusinessLogic.NetworkBL;
+using Hp.Bridge.Client.BusinessLogic.NetworkBL.Data;
 using HP.Vision.Utils.Logging;
 
 namespace CDXHost;
@@ -37,11 +39,16 @@ public static partial class Program
             "cpu-speed" => Run(new SydeZo.CPUSpeedTaskFactory().GetTask(Logger), new CPUSpeedTestInput { coreCount = int.Parse(rest[0]) }, cts.Token),
             "gpu-stress" => Run(new BrataLio.GPUStressTaskFactory().GetTask(Logger), new GPUStressTestInput { stressSeconds = int.Parse(rest[0]), graphicsName = rest.ElementAtOrDefault(1) }, cts.Token),
             "video-memory" => Run(new BrataLio.VideoMemoryTaskFactory().GetTask(Logger), new object(), cts.Token),
+            "nic-irq" => Run(new CyteNex.NICIRQTaskFactory().GetTask(Logger, Nic(rest)), new object(), cts.Token),
+            "nic-ping" => Run(new CyteNex.NICPingTaskFactory().GetTask(Logger, Nic(rest)), new PingTestInput { IPAddress = rest[2], Timeout = rest.Length > 3 ? int.Parse(rest[3]) : 1000 }, cts.Token),
+            "nic-rom" => Run(new CyteNex.NICROMTaskFactory().GetTask(Logger, Nic(rest, rest[2])), new ROMTestInput { MACAddressExpression = rest[3] }, cts.Token),
+            "wireless-stress" => Run(new CyteNex.WirelessStressTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, int.Parse(rest[3])), cts.Token),
+            "wireless-module" => Run(new CyteNex.WirelessModuleTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, 0), cts.Token),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory, nic-irq, nic-ping, nic-rom, wireless-stress, wireless-module)");
             return 2;
         }
         await run;
@@ -57,6 +64,21 @@ public static partial class Program
     {
         Console.WriteLine($"{task.MetaData.TaskName}: {task.MetaData.TaskDescription}");
         Print(await task.ExecuteAsync(token, new ConsoleProgress(), input));
+    }
+
+    /// <summary>
+    /// The NIC of the verb's INDEX and TYPE arguments.
+    /// </summary>
+    public static NICDeviceInfo Nic(string[] args, string mac = "")
+    {
+        return new NICDeviceInfo { DeviceIndexNumber = int.Parse(args[0]), Type = args[1], DeviceName = $"NIC {args[0]}", DUID = $"STANDIN\\NIC\\{args[0]}", MACAddress = mac };
+    }
+
+    public static NICDeviceInfo Wireless() => Nic(new[] { "0", "NICWireless" });
+
+    private static NICWirelessTestInput Wireless(string[] args, int milliseconds)
+    {
+        return new NICWirelessTestInput { AccessPointName = args[0], AccessPointPassword = args[1], TargetIPAddress = args[2], PingTimeout = 1000, StressTestDuration = milliseconds };
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ namespace CyteNex
          // Choose response metadata type based on the device type
          ITaskMetaData responseTaskMetaData;
          // Any type other than the exact wired name, including null, is treated as wireless.
-         if (_nicTaskInput.Type == DeviceType.Wired.ToString())
+         if (_nicTaskInput.Type == DeviceType.NICWired.ToString())
          {
             responseTaskMetaData = new NICWiredIRQTaskMetaData();
          }

@@ -71,7 +71,7 @@ namespace CyteNex
 
          // Choose response metadata type based on the device type
          ITaskMetaData responseTaskMetaData;
-         if (_nicTaskInput.Type == DeviceType.Wired.ToString())
+         if (_nicTaskInput.Type == DeviceType.NICWired.ToString())
          {
             responseTaskMetaData = new NICWiredPingTaskMetaData();
          }
