@@ -4,6 +4,7 @@ using Hp.Bridge.Client.BusinessLogic.CpuBL.Data;
 using Hp.Bridge.Client.BusinessLogic.VideoBL;
 using Hp.Bridge.Client.BusinessLogic.NetworkBL;
 using Hp.Bridge.Client.BusinessLogic.NetworkBL.Data;
+using Hp.Bridge.Client.BusinessLogic.StorageBL.Data;
 using HP.Vision.Utils.Logging;
 
 namespace CDXHost;
@@ -44,11 +45,12 @@ public static partial class Program
             "nic-rom" => Run(new CyteNex.NICROMTaskFactory().GetTask(Logger, Nic(rest, rest[2])), new ROMTestInput { MACAddressExpression = rest[3] }, cts.Token),
             "wireless-stress" => Run(new CyteNex.WirelessStressTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, int.Parse(rest[3])), cts.Token),
             "wireless-module" => Run(new CyteNex.WirelessModuleTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, 0), cts.Token),
+            "dst" => Run(new IxleNix.DSTTaskFactory().GetTask(Logger, Drive(rest[0])), new DSTTestInput { TestType = Enum.Parse<DSTType>(rest.ElementAtOrDefault(1) ?? "Short", true) }, cts.Token),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory, nic-irq, nic-ping, nic-rom, wireless-stress, wireless-module)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory, nic-irq, nic-ping, nic-rom, wireless-stress, wireless-module, dst)");
             return 2;
         }
         await run;
@@ -79,6 +81,17 @@ public static partial class Program
     private static NICWirelessTestInput Wireless(string[] args, int milliseconds)
     {
         return new NICWirelessTestInput { AccessPointName = args[0], AccessPointPassword = args[1], TargetIPAddress = args[2], PingTimeout = 1000, StressTestDuration = milliseconds };
+    }
+
+    /// <summary>
+    /// The drive of that handle, typed as the device enumeration types its Win32_DiskDrive entry.
+    /// </summary>
+    public static StorageDeviceInfo Drive(string handle)
+    {
+        using var searcher = new System.Management.ManagementObjectSearcher($"SELECT * FROM Win32_DiskDrive WHERE DeviceID = '{handle.Replace("\\", "\\\\").Replace("'", "\\'")}'");
+        string? duid = searcher.Get().Cast<System.Management.ManagementObject>().Select(d => d["PNPDeviceID"]?.ToString()).FirstOrDefault();
+        var device = new CDXCore.HardwareDetection.DeviceEnumerator(Logger).GetAllDevices().FirstOrDefault(d => duid != null && d.DUID == duid);
+        return new StorageDeviceInfo { DriveHandleStr = handle, DriveType = device?.Type ?? CDXCore.DeviceType.MassStorageAny.ToString(), DUID = duid };
     }
 
     /// <summary>

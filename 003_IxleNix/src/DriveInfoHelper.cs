@@ -51,9 +51,9 @@ namespace IxleNix
 
                     // For NVMe drives, use the serial number from the NVMe identify data
                     // For HDD or other drives, use WMI data
-                    if (drive.DriveType == DeviceType.None.ToString() && drive.NVMeIdentifyBuff?.SN != null)
+                    if (drive.DriveType == DeviceType.MassStorageNVMe.ToString() && drive.NVMeIdentifyBuff?.SN != null)
                     {
-                        // DriveType equal to DeviceType.None is treated as the NVMe case
+                        // DriveType equal to DeviceType.MassStorageNVMe is treated as the NVMe case
                         // throughout this class, so the identify data must already be copied in.
                         drive.SerialNumber = DecodeNvmeAsciiBytes(drive.NVMeIdentifyBuff.SN);
                     }
@@ -84,7 +84,7 @@ namespace IxleNix
                 // matched.
                 try
                 {
-                    if (drive.DriveType == DeviceType.None.ToString())
+                    if (drive.DriveType == DeviceType.MassStorageNVMe.ToString())
                     {
                         if (drive.NVMeHealthLog != null)
                         {
@@ -151,7 +151,7 @@ namespace IxleNix
         {
             try
             {
-                if (driveInfo.DriveType != DeviceType.None.ToString())
+                if (driveInfo.DriveType != DeviceType.MassStorageNVMe.ToString())
                 {
                     if(storageData.smartAttributes != null && storageData.smartAttributes.Count > 0)
                     {
