@@ -46,11 +46,15 @@ public static partial class Program
             "wireless-stress" => Run(new CyteNex.WirelessStressTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, int.Parse(rest[3])), cts.Token),
             "wireless-module" => Run(new CyteNex.WirelessModuleTaskFactory().GetTask(Logger, Wireless()), Wireless(rest, 0), cts.Token),
             "dst" => Run(new IxleNix.DSTTaskFactory().GetTask(Logger, Drive(rest[0])), new DSTTestInput { TestType = Enum.Parse<DSTType>(rest.ElementAtOrDefault(1) ?? "Short", true) }, cts.Token),
+            "npu-native" => Run(new TeldeNoNPU.NPUTaskFactory().GetTask(Logger), Npu(rest), cts.Token),
+            "npu-amd" => Run(new TeldeNoNPU.Managed.ManagedAMDNPUTaskFactory().GetTask(Logger), Npu(rest), cts.Token),
+            "npu-nvidia" => Run(new TeldeNoNPU.Managed.ManagedNvidiaNPUTaskFactory().GetTask(Logger), new NPUStressTestInput(), cts.Token),
+            "npu-qnn" => Run(new TeldeNoNPU.Managed.ManagedQNNNPUTaskFactory().GetTask(Logger), Npu(rest), cts.Token),
             _ => null
         };
         if (run == null)
         {
-            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory, nic-irq, nic-ping, nic-rom, wireless-stress, wireless-module, dst)");
+            Console.Error.WriteLine("usage: CDXHost VERB ARGS (verbs: map-code, ids, telemetry, samples, devices, watch, power, cpu-stress, cpu-extended, cpu-speed, gpu-stress, video-memory, nic-irq, nic-ping, nic-rom, wireless-stress, wireless-module, dst, npu-native, npu-amd, npu-nvidia, npu-qnn)");
             return 2;
         }
         await run;
@@ -92,6 +96,11 @@ public static partial class Program
         string? duid = searcher.Get().Cast<System.Management.ManagementObject>().Select(d => d["PNPDeviceID"]?.ToString()).FirstOrDefault();
         var device = new CDXCore.HardwareDetection.DeviceEnumerator(Logger).GetAllDevices().FirstOrDefault(d => duid != null && d.DUID == duid);
         return new StorageDeviceInfo { DriveHandleStr = handle, DriveType = device?.Type ?? CDXCore.DeviceType.MassStorageAny.ToString(), DUID = duid };
+    }
+
+    private static NPUStressTestInput Npu(string[] args)
+    {
+        return new NPUStressTestInput { DurationInSeconds = int.Parse(args[0]), DependencyPath = args.ElementAtOrDefault(1) ?? string.Empty };
     }
 
     /// <summary>

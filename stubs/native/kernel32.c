@@ -1,14 +1,93 @@
 /* Stand-in for the parts of kernel32.dll that the project calls, on Linux. CreateFile opens a
  * drive (\\.\PHYSICALDRIVEn is the n-th disk of /sys/block, a plain name such as sda that disk)
  * as its /sys/block/<disk>/queue/rotational file, and DeviceIoControl answers the seek-penalty
- * query from it. The DLL directory calls keep a list of the directories added. */
+ * query from it. The DLL directory calls keep the directories added: a cookie is a directory's
+ * slot, and only a directory that exists is added. */
 #include <dirent.h>
+#include <errno.h>
 #include <fcntl.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <unistd.h>
+
+#define MAX_DLL_DIRECTORIES 32
+
+static char *dll_directories[MAX_DLL_DIRECTORIES];
+static uint32_t default_directory_flags;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+
+int SetDefaultDllDirectories(uint32_t flags)
+{
+    /* LOAD_LIBRARY_SEARCH_APPLICATION_DIR, _USER_DIRS, _SYSTEM32 and _DEFAULT_DIRS are all there is. */
+    if (flags == 0 || (flags & ~0x1E00u) != 0)
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    default_directory_flags = flags;
+    return 1;
+}
+
+/* The path comes as UTF-16; it is kept as UTF-8. */
+void *AddDllDirectory(const uint16_t *path)
+{
+    char utf8[4096];
+    size_t n = 0;
+    struct stat folder;
+    for (; path != NULL && *path && n + 4 < sizeof utf8; path++)
+    {
+        uint16_t c = *path;
+        if (c < 0x80)
+        {
+            utf8[n++] = (char)c;
+        }
+        else if (c < 0x800)
+        {
+            utf8[n++] = (char)(0xC0 | (c >> 6)), utf8[n++] = (char)(0x80 | (c & 0x3F));
+        }
+        else
+        {
+            utf8[n++] = (char)(0xE0 | (c >> 12)), utf8[n++] = (char)(0x80 | ((c >> 6) & 0x3F)), utf8[n++] = (char)(0x80 | (c & 0x3F));
+        }
+    }
+    utf8[n] = 0;
+    if (stat(utf8, &folder) != 0 || !S_ISDIR(folder.st_mode))
+    {
+        errno = ENOENT;
+        return NULL;
+    }
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_DLL_DIRECTORIES; i++)
+    {
+        if (dll_directories[i] == NULL && (dll_directories[i] = strdup(utf8)) != NULL)
+        {
+            pthread_mutex_unlock(&lock);
+            return &dll_directories[i];
+        }
+    }
+    pthread_mutex_unlock(&lock);
+    errno = ENOMEM;
+    return NULL;
+}
+
+int RemoveDllDirectory(void *cookie)
+{
+    char **slot = cookie;
+    if (slot < dll_directories || slot >= dll_directories + MAX_DLL_DIRECTORIES || *slot == NULL)
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    pthread_mutex_lock(&lock);
+    free(*slot);
+    *slot = NULL;
+    pthread_mutex_unlock(&lock);
+    return 1;
+}
 
 static int is_disk(const struct dirent *entry)
 {

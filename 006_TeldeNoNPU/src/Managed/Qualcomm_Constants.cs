@@ -1,4 +1,3 @@
-using HpBridgeClientBusinessLogicCpuBL;
 using System.Runtime.InteropServices;
 
 namespace TeldeNoNPU.Managed
@@ -41,6 +40,12 @@ namespace TeldeNoNPU.Managed
         QNN_TENSOR_DATA_FORMAT_UNDEFINED = 0x7FFFFFFF
     }
     internal enum Qnn_TensorMemType_t : uint { QNN_TENSORMEMTYPE_RAW, QNN_TENSORMEMTYPE_MEMHANDLE, QNN_TENSORMEMTYPE_UNDEFINED = 0x7FFFFFFF }
+    internal enum Qnn_Definition_t : uint
+    {
+        QNN_DEFINITION_IMPL_GENERATED = 0,
+        QNN_DEFINITION_DEFINED = 1,
+        QNN_DEFINITION_UNDEFINED = 0x7FFFFFFF
+    }
     internal enum Qnn_TensorVersion_t : uint
     {
         QNN_TENSOR_VERSION_1 = 1,
@@ -59,6 +64,28 @@ namespace TeldeNoNPU.Managed
         /// v2 starts at byte 8, not 4, leaving padding after the 4-byte version field.
         /// </summary>
         [FieldOffset(8)] public Qnn_TensorV2_t v2;
+    }
+    /// <summary>
+    /// The version 2 tensor as the QNN headers lay it out on 64-bit: the quantize parameters take
+    /// 40 bytes (their encoding union is 32), the client buffer's union 16, 136 bytes in all.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 136)]
+    internal struct Qnn_TensorV2_t
+    {
+        [FieldOffset(0)] public uint id;
+        [FieldOffset(8)] public IntPtr name;
+        [FieldOffset(16)] public Qnn_TensorType_t type;
+        [FieldOffset(20)] public Qnn_TensorDataFormat_t dataFormat;
+        [FieldOffset(24)] public uint dataType;
+        [FieldOffset(32)] public Qnn_QuantizeParams_t quantizeParams;
+        [FieldOffset(72)] public uint rank;
+        [FieldOffset(80)] public IntPtr dimensions;
+        [FieldOffset(88)] public Qnn_TensorMemType_t memType;
+        [FieldOffset(96)] public IntPtr clientBufData;
+        [FieldOffset(104)] public uint clientBufDataSize;
+        [FieldOffset(112)] public IntPtr isDynamicDimensions;
+        [FieldOffset(120)] public uint sparseParamsType;
+        [FieldOffset(132)] public byte isProduced;
     }
     internal struct Qnn_Version_t { public uint Major, Minor, Patch; }
     [StructLayout(LayoutKind.Explicit)]
