@@ -5,22 +5,25 @@ using SydeZo;
 
 namespace CDX.Tests;
 
+/// <summary>
+/// Keeps each progress report as it comes.
+/// </summary>
+public sealed class Reports : IProgress<int>
+{
+    public List<int> Values { get; } = new();
+
+    public void Report(int value)
+    {
+        lock (Values)
+        {
+            Values.Add(value);
+        }
+    }
+}
+
 public class CpuTests
 {
     private static readonly RecordingLogger Logger = new();
-
-    private sealed class Reports : IProgress<int>
-    {
-        public List<int> Values { get; } = new();
-
-        public void Report(int value)
-        {
-            lock (Values)
-            {
-                Values.Add(value);
-            }
-        }
-    }
 
     [Fact]
     public async Task StressRunsToSuccess()

@@ -41,14 +41,14 @@ public class NpuTests
     [Fact]
     public async Task QnnRunsInferencesThroughTheQnnApi()
     {
-        var progress = new List<int>();
+        var progress = new Reports();
 
         NPUStressTaskResponse response = await new ManagedQNNNPUTaskFactory().GetTask(Logger)
-            .ExecuteAsync(CancellationToken.None, new SynchronousProgress(progress), Input(1));
+            .ExecuteAsync(CancellationToken.None, progress, Input(1));
 
         Assert.Equal((StatusId.Success, 227995902), (response.StatusId, response.ResultCode));
         Assert.Matches(@"Inferences: [1-9]\d*,", response.ResultDescription);
-        Assert.Equal(100, progress.Last());
+        Assert.Equal(100, progress.Values.Last());
     }
 
     [Fact]
@@ -102,10 +102,5 @@ public class NpuTests
 
         Assert.Equal((StatusId.Error, 999001), (response.StatusId, response.ResultCode));
         Assert.Contains("Failed to append VitisAI execution provider", response.ResultDescription);
-    }
-
-    private sealed class SynchronousProgress(List<int> values) : IProgress<int>
-    {
-        public void Report(int value) => values.Add(value);
     }
 }
