@@ -17,7 +17,6 @@
 #define MAX_DLL_DIRECTORIES 32
 
 static char *dll_directories[MAX_DLL_DIRECTORIES];
-static uint32_t default_directory_flags;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 int SetDefaultDllDirectories(uint32_t flags)
@@ -28,7 +27,6 @@ int SetDefaultDllDirectories(uint32_t flags)
         errno = EINVAL;
         return 0;
     }
-    default_directory_flags = flags;
     return 1;
 }
 
