@@ -41,6 +41,7 @@ public class CoreTests
     [InlineData("777995826", "808995826", "1C2")]
     [InlineData("-5", "708000004", "004")]
     [InlineData("000013", "908000016", "016")]
+    [InlineData("725995801", "708000004", "004")]
     public void MapperTakesEachBranch(string code, string expected, string winDiagsCode)
     {
         ReturnCode returnCode = Mapper.MapReturnCode(code);

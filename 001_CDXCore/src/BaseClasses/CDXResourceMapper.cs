@@ -112,7 +112,7 @@ namespace CDXCore.BaseClasses
                 {
                     returnCode = GetDeserializeMessage(translation);
                 }
-                if (returnCode != null)
+                if (returnCode != null && !string.IsNullOrEmpty(translation))
                 {
                     returnCode.Code = BuildBusinessLogicCode(returnCode.Code, (ReturnCodeSeverity)int.Parse(returnCode.Severity));
                 }
@@ -141,17 +141,18 @@ namespace CDXCore.BaseClasses
             {
                 returnCode = GetDeserializeMessage(translation);
             }
-            if (returnCode != null)
+            if (returnCode != null && !string.IsNullOrEmpty(translation))
             {
                 returnCode.Code = BuildBusinessLogicCode(returnCode.Code, (ReturnCodeSeverity)int.Parse(returnCode.Severity));
             }
 
-            // The fallback translation fetched here is never deserialized; only the code is
-            // rebuilt with Warning severity.
+            // Codes with no usable message fall back to message 000004, its code rebuilt with
+            // Warning severity.
             if (returnCode == null || returnCode.Code.Length == 0 || returnCode.Code == "-1")
             {
                 translation = _translationManager.GetDisplayMessage("CDXReturnCode_000004"); 
 
+                returnCode = GetDeserializeMessage(translation);
                 returnCode.Code = BuildBusinessLogicCode(returnCode.Code, ReturnCodeSeverity.Warning);
             }
 
