@@ -1,7 +1,9 @@
 using CDXCore;
 using CDXCore.BaseClasses;
 using CDXCore.Interfaces;
+using CDXCore.Samples.Diagnostics;
 using CDXCore.Samples.PartnerClient;
+using CDXCore.Samples.Tasks;
 using CDXCore.Util.WindiagEncoder;
 using CDXHost;
 using HP.Vision.Utils.Logging;
@@ -42,6 +44,7 @@ public class CoreTests
     [InlineData("-5", "708000004", "004")]
     [InlineData("000013", "908000016", "016")]
     [InlineData("725995801", "708000004", "004")]
+    [InlineData("000099", "-1", "")]
     public void MapperTakesEachBranch(string code, string expected, string winDiagsCode)
     {
         ReturnCode returnCode = Mapper.MapReturnCode(code);
@@ -136,6 +139,8 @@ public class CoreTests
         Assert.Contains("Result=Pass", payload);
         Assert.Contains($"PassID={id.PassID}\n", payload.Replace("\r", ""));
         Assert.Contains("ReturnCode=226995701", payload);
+        Assert.Contains("TaskName=Sample Task", new EventEntry135(new TaskResponse(response), new AppMetaData(), new SystemInformation(), id).GetPayload());
+        Assert.Contains("ReturnCode=-1", new EventEntry135(new NullTaskResponse(), new AppMetaData(), new SystemInformation(), id).GetPayload());
     }
 
     [Fact]
@@ -148,5 +153,31 @@ public class CoreTests
         Assert.False(result.isPassed);
         Assert.Equal("Value1", result.additionalInfo["SampleProperty1"]);
         Assert.Equal("", result.DiagID);
+    }
+
+    /// <summary>
+    /// Answers each prompt and names the tasks to run.
+    /// </summary>
+    private class Answers(params string[] tasks) : IUserInput, IGetAddtionalTasks
+    {
+        public Task<string> GetStartInputAsync(string prompt) => Task.FromResult("yes");
+
+        public Task<string> GetContinueInputAsync(string prompt) => Task.FromResult("yes");
+
+        public Task<string> GetFinalInputAsync(string prompt) => Task.FromResult("yes");
+
+        public Task<IList<string>> VerifyUserWantsToRunTasks(string prompt) => Task.FromResult<IList<string>>(tasks);
+    }
+
+    [Fact]
+    public async Task SampleDiagnosticRunsTheTasksTheUserNames()
+    {
+        Answers named = new("Sample Task"), none = new();
+
+        SampleDiagnosis ran = await new SampleDiagnostic(named, "data", named).DiagnoseAsync(CancellationToken.None, new Progress<int>(), null!);
+        SampleDiagnosis skipped = await new SampleDiagnostic(none, "data", none).DiagnoseAsync(CancellationToken.None, new Progress<int>(), null!);
+
+        Assert.Equal(new[] { StatusId.Success, StatusId.Success }, ran.TaskResponses.Select(r => r.StatusId));
+        Assert.Empty(skipped.TaskResponses);
     }
 }

@@ -58,6 +58,7 @@ public class ServiceTests
 
     [Theory]
     [InlineData("Display", "", "", "", "DisplayAdapter")]
+    [InlineData("Display", "", "", "Microsoft Basic Display Adapter", "DisplayAdapter")]
     [InlineData("HIDClass", "", "", "HID Phone", "HIDPhone")]
     [InlineData("SCSIAdapter", "iaStorA", "", "", "StorageControllerSataRaid")]
     [InlineData("SCSIAdapter", "LSI_SAS3", "", "", "StorageControllerSASRaid")]

@@ -20,7 +20,7 @@ namespace System.Management
     /// <summary>
     /// One class instance: its property values by name; a property it lacks reads as null.
     /// </summary>
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object?> _properties;
 
@@ -30,6 +30,10 @@ namespace System.Management
         }
 
         public object? this[string propertyName] => _properties.TryGetValue(propertyName, out object? value) ? value : null;
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable

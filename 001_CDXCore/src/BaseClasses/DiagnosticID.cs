@@ -274,9 +274,9 @@ namespace CDXCore.BaseClasses
         private int GetSeverityFromReturnCode(int code)
         {
             string codeStr = code.ToString();
-            // Only nine-digit codes carry a severity; anything shorter or longer, including
-            // negative codes, returns -1, which counts as a pass below.
-            if (codeStr.Length != 9)
+            // Only nine-digit codes carry a severity; anything shorter or longer, and any negative
+            // code, returns -1, which counts as a pass below.
+            if (codeStr.Length != 9 || code < 0)
             {
                 return -1;
             }

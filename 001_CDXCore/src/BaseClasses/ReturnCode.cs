@@ -11,17 +11,15 @@ public class ReturnCode
     public string Code { get; set; }        // One-digit table number followed by four-digit error code.
 
     /// <summary>
-    /// Returns -1 when Code is empty or cannot be parsed as an int, so -1 also stands for a code
-    /// that is not numeric.
+    /// Returns -1 when Code is null, empty or cannot be parsed as an int, so -1 also stands for a
+    /// code that is not numeric.
     /// </summary>
     public int CodeAsInt
     {
         get
         {
             int returnValue = -1;
-            // A null Code is not equal to the empty string and reaches Convert.ToInt32, which
-            // yields 0 for null rather than -1.
-            if (Code != string.Empty)
+            if (!string.IsNullOrEmpty(Code))
             {
                 try {
                     returnValue = Convert.ToInt32(Code);

@@ -29,7 +29,7 @@ public class TaskResponse : ITaskResponse
 
     /// <summary>
     /// With a null task, name, description and version keep their defaults. DUID, id, service code
-    /// and solution type are never set here, and TaskMetaData stays null.
+    /// and solution type are never set here; TaskMetaData is the task's, or built from the defaults.
     /// </summary>
     public TaskResponse(BaseTask task, int returnCode, StatusId statusId, DateTime startTime, DateTime stopTime)
     {
@@ -43,10 +43,12 @@ public class TaskResponse : ITaskResponse
         _endTime     = stopTime;
         _resultCode  = returnCode;
         _statusId    = statusId;
+        TaskMetaData = task?.MetaData ?? new TaskMetaData(_name, _description, _testId, _taskVersion);
     }
 
     /// <summary>
-    /// The only constructor that sets TaskMetaData; every other one leaves it null.
+    /// TaskMetaData is taken as given; the other constructors build it from their own name,
+    /// description, id and version, or copy it.
     /// </summary>
     public TaskResponse (ITaskMetaData taskMetaData, string name, string duid, string description, string errorDescription, DateTime startTime, DateTime endTime, Guid testId,
                          Version taskVersion, StatusId statusId, int resultCode, int serviceCode, SolutionType solutionType)
@@ -68,7 +70,7 @@ public class TaskResponse : ITaskResponse
 
     /// <summary>
     /// The service code defaults to 0 here, while the field default elsewhere is -1. The id is
-    /// taken from the arguments, but TaskMetaData is left null.
+    /// taken from the arguments, and TaskMetaData is built from them.
     /// </summary>
     public TaskResponse(string name, string description, string errorDescription, DateTime startTime, DateTime endTime, Guid testId,
                          Version version, StatusId statusId, int resultCode, SolutionType solutionType, string duid="", int serviceCode=0)
@@ -86,11 +88,11 @@ public class TaskResponse : ITaskResponse
         _duid = duid;
         _serviceCode = serviceCode;
         _taskVersion = version;
+        TaskMetaData = new TaskMetaData(name, description, testId, version);
     }
 
     /// <summary>
-    /// Copy constructor; a null source leaves all defaults. TaskMetaData is not copied and stays
-    /// null.
+    /// Copy constructor; a null source leaves all defaults and a null TaskMetaData.
     /// </summary>
     public TaskResponse(TaskResponse inComing)
     {
@@ -109,6 +111,7 @@ public class TaskResponse : ITaskResponse
             _resultCode = inComing.ResultCode;
             _solutionType = inComing.SolutionType;
             _taskVersion = inComing.TaskVersion;
+            TaskMetaData = inComing.TaskMetaData;
         }
     }
 
@@ -204,8 +207,7 @@ public class TaskResponse : ITaskResponse
     }
 
     /// <summary>
-    /// EventEntry135 reads its task name, version and id from here, so a response built without
-    /// metadata makes that constructor throw.
+    /// EventEntry135 reads its task name, version and id from here.
     /// </summary>
     public ITaskMetaData TaskMetaData { get; }
 

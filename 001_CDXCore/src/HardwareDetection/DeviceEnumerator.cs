@@ -31,7 +31,8 @@ namespace CDXCore.HardwareDetection
             try
             {
                 using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity");
-                foreach (ManagementObject mo in searcher.Get())
+                using ManagementObjectCollection entities = searcher.Get();
+                foreach (ManagementObject mo in entities)
                 {
                     DeviceInfo info = new DeviceInfo()
                     {
@@ -57,6 +58,7 @@ namespace CDXCore.HardwareDetection
                     handleType.FindDeviceType(mo, info);
 
                     list.Add(info);
+                    mo.Dispose();
                 }
             }
             catch (Exception ex)

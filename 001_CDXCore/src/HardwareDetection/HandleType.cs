@@ -208,7 +208,7 @@ namespace CDXCore.HardwareDetection
                     dvInfo.Type = DeviceType.Processor.ToString();
                     return;
                 }
-                else if (pnpClass.Contains("NET") || name.Contains("ADAPTER") || name.Contains("NIC"))
+                else if (currentType == DeviceType.NIC && (pnpClass.Contains("NET") || name.Contains("ADAPTER") || name.Contains("NIC")))
                 {
                     // "VIRTUAL" is tested first, so a virtual wireless adapter is reported as
                     // NICVirtual.
@@ -258,10 +258,11 @@ namespace CDXCore.HardwareDetection
         {
             // Runs a full Win32_DiskDrive query on every call, so each classified device costs one
             // WMI enumeration.
-            System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            using System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
             try
             {
-                foreach (System.Management.ManagementObject device in searcher.Get())
+                using System.Management.ManagementObjectCollection drives = searcher.Get();
+                foreach (System.Management.ManagementObject device in drives)
                 {
                     string dmDeviceId = device["PNPDeviceID"]?.ToString() ?? "";
                     // Exact, case-sensitive match of the WMI PNPDeviceID against the stored DUID.
@@ -295,6 +296,7 @@ namespace CDXCore.HardwareDetection
                         }
 
                     }
+                    device.Dispose();
                 }
             }
             catch (Exception e)

@@ -24,15 +24,13 @@ namespace CDXCore.Samples.Diagnostics
         
 
 
-        /// <summary>
-        /// The PassID and FailID parameters are not stored, so the properties of the same name stay
-        /// empty.
-        /// </summary>
         public BatteryHealthDiagnosis(IList<ITaskResponse> taskResponses, Dictionary<string, string> props, ITaskMetaData metaData, string PassID = "", string FailID = "")
         {
             _taskResponses = taskResponses;
             AdditionalData = props;
             DiagnosticMetaData = metaData;
+            this.PassID = PassID;
+            this.FailID = FailID;
         }
 
         /// <summary>
@@ -41,7 +39,7 @@ namespace CDXCore.Samples.Diagnostics
         /// </summary>
         public StatusId OverallResult => IsIssueFound();
 
-        public int OverallResultCode => _resultCode;
+        public int OverallResultCode { get { IsIssueFound(); return _resultCode; } }
 
         public ITaskResponse OverallDiagnosticResponse => _overallResponse;
 
@@ -130,7 +128,7 @@ namespace CDXCore.Samples.Diagnostics
 
             }
 
-            // Empty pass and fail IDs are passed here, and the constructor ignores them anyway.
+            // Empty pass and fail IDs are passed here.
             return new BatteryHealthDiagnosis(taskResponses, GetBatteryProperties(), MetaData, "", "");
         }
 

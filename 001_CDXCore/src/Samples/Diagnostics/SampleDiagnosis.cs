@@ -14,17 +14,16 @@ namespace CDXCore.Samples.Diagnostics
         public ITaskResponse? _overallResponse;
         public SampleDiagnosis(IList<ITaskResponse>? keyValuePairs, ITaskMetaData diagMetaData)
         {
-            // A null list is scanned as empty, giving NoIssuesDetected, while TaskResponses below
-            // still exposes the null as passed.
+            // A null list is kept as empty, giving NoIssuesDetected.
             _taskResponses = keyValuePairs ?? new List<ITaskResponse>();
-            TaskResponses = keyValuePairs;
+            TaskResponses = _taskResponses;
             DiagnosticMetaData = diagMetaData;
         }
         public StatusId OverallResult { get { return IsIssueFound(); } }
 
         private int _resultCode = -1;
 
-        public int OverallResultCode { get { return _resultCode; } }
+        public int OverallResultCode { get { IsIssueFound(); return _resultCode; } }
 
         public ITaskResponse? OverallDiagnosticResponse { get { return _overallResponse; } }
 
@@ -45,8 +44,7 @@ namespace CDXCore.Samples.Diagnostics
                     // return the first one found
                     if (item.TaskMetaData.TaskName == "Sample Interactive Task")
                     {
-                        // OverallResultCode stays -1 until OverallResult has been read at least
-                        // once and this exact name and code were matched.
+                        // OverallResultCode stays -1 unless this exact name and code are matched.
                         if (item.ResultCode == 123456789)
                         {
                             _resultCode = 808123456;
@@ -70,10 +68,9 @@ namespace CDXCore.Samples.Diagnostics
             public string TaskDescription => "A sample diagnostic task for demonstration purposes.";
 
             /// <summary>
-            /// A new Guid is generated on every read, so two reads of TaskGuid on the same instance
-            /// never compare equal.
+            /// A new Guid is generated for each instance.
             /// </summary>
-            public Guid TaskGuid => Guid.NewGuid();
+            public Guid TaskGuid { get; } = Guid.NewGuid();
 
             public Version TaskVersion => new Version("1.0.0");
     }

@@ -24,15 +24,16 @@ namespace CDXCore.Samples.Diagnostics
         {
             IList<ITaskResponse> taskResponses = [];
 
-            IList<ICDXTask<object, ITaskResponse, ITaskMetaData>> tasks = [];
+            List<ICDXTask<object, ITaskResponse, ITaskMetaData>> tasks = [];
 
             SampleIOTask iOTask = new SampleIOTask(_dataLocation);
             SampleInteractiveTask interactiveTask = new SampleInteractiveTask(_userinput);
+            tasks.Add(iOTask);
+            tasks.Add(interactiveTask);
             // Asks the caller which tasks to run, showing the names from the list.
             var additional = await _getAdditional.VerifyUserWantsToRunTasks("Task list is: " + string.Join(", ", tasks.Select(t => t.MetaData.TaskName)) + ".  Provide list to run");
-            // RemoveAll acts on a copy from ToList, so tasks is unchanged. A null answer throws
-            // here only if the list holds tasks.
-            var result = tasks.ToList().RemoveAll(t => !additional!.Contains(t.MetaData.TaskName));
+            // Only the tasks the caller named stay in the list. A null answer throws here.
+            var result = tasks.RemoveAll(t => !additional!.Contains(t.MetaData.TaskName));
 
             foreach (ICDXTask<object, ITaskResponse, ITaskMetaData> task in tasks)
             {

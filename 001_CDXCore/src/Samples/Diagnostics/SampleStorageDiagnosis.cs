@@ -19,7 +19,7 @@ namespace CDXCore.Samples.Diagnostics
 
         private int _resultCode = -1;
 
-        public int OverallResultCode { get { return _resultCode; } }
+        public int OverallResultCode { get { IsIssueFound(); return _resultCode; } }
         public ITaskResponse? OverallDiagnosticResponse { get; }
 
         public ITaskMetaData DiagnosticMetaData { get; }
@@ -36,8 +36,8 @@ namespace CDXCore.Samples.Diagnostics
                     // return the first one found
                     if (item.TaskMetaData.TaskName == "Sample Interactive Task")
                     {
-                        // As in SampleDiagnosis, the result code changes only as a side effect of
-                        // reading OverallResult.
+                        // As in SampleDiagnosis, the result code is set only for this exact name
+                        // and code.
                         if (item.ResultCode == 123456789)
                         {
                             _resultCode = 808123456;
@@ -60,7 +60,7 @@ namespace CDXCore.Samples.Diagnostics
 
         public string TaskDescription => "A sample diagnostic task for demonstration purposes.";
 
-        public Guid TaskGuid => Guid.NewGuid();
+        public Guid TaskGuid { get; } = Guid.NewGuid();
 
         public Version TaskVersion => new Version("1.0.0");
     }

@@ -27,7 +27,7 @@ namespace CDXCore.Samples.PartnerClient
             CancellationToken token = cts.Token;
 
             IProgress<int> progress = new Progress<int>(prog => { });
-            ILoggerFactory loggerFactory = new LoggerFactory();
+            using ILoggerFactory loggerFactory = new LoggerFactory();
             
            
 

@@ -53,7 +53,7 @@ namespace CDXCore.Samples.Tasks
         /// <summary>
         /// Each read returns a fresh Guid, so two reads of the same instance never compare equal.
         /// </summary>
-        public Guid TaskGuid => Guid.NewGuid();
+        public Guid TaskGuid { get; } = Guid.NewGuid();
 
         public Version TaskVersion => new Version("1.0.0");
     }

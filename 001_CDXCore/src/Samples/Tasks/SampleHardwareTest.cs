@@ -66,7 +66,7 @@ namespace CDXCore.Samples.Tasks
         /// <summary>
         /// Each read returns a new Guid, so the ID is not stable across reads.
         /// </summary>
-        public Guid TaskGuid => Guid.NewGuid();
+        public Guid TaskGuid { get; } = Guid.NewGuid();
 
         public Version TaskVersion => new Version("1.0.0");
 

@@ -6,17 +6,17 @@ using System.Threading.Tasks;
 
 namespace CDXCore.Samples.Tasks
 {
-    internal class SampleIOTask : ICDXTask<object, IOTaskResponse, SampleTaskMetaData>
+    internal class SampleIOTask : ICDXTask<object, ITaskResponse, ITaskMetaData>
     {
         readonly string _fileLocation;
-        public SampleTaskMetaData MetaData => new SampleTaskMetaData();
+        public ITaskMetaData MetaData => new SampleTaskMetaData();
 
         public SampleIOTask(string fileLocation)
         {
             _fileLocation = fileLocation;
         }
 
-        public Task<IOTaskResponse> ExecuteAsync(CancellationToken cancellationToken, IProgress<int> progress, object inputArgs)
+        public Task<ITaskResponse> ExecuteAsync(CancellationToken cancellationToken, IProgress<int> progress, object inputArgs)
         {
             // A null location counts as non-empty here and takes the success path.
             if (_fileLocation != string.Empty)
@@ -29,7 +29,7 @@ namespace CDXCore.Samples.Tasks
                 // disk. For example, "C:\\data" becomes "C:\\data\\written".
                 string file = _fileLocation + "\\written";
                 DateTime endTime = DateTime.UtcNow;
-                return Task.FromResult(new IOTaskResponse(startTime, endTime, 0, "I/O operation completed successfully.", StatusId.Success, file, MetaData));
+                return Task.FromResult<ITaskResponse>(new IOTaskResponse(startTime, endTime, 0, "I/O operation completed successfully.", StatusId.Success, file, MetaData));
             }
 
             // In the failure path both times are read back to back, so the reported duration is
@@ -37,7 +37,7 @@ namespace CDXCore.Samples.Tasks
             DateTime currentTime = DateTime.UtcNow;
             DateTime endTime1 = DateTime.UtcNow;
             // The failure response carries an empty location with code -1.
-            return Task.FromResult(new IOTaskResponse(currentTime, endTime1, -1, "Invalid input argument. Expected a string representing data location.", StatusId.Failure, string.Empty, MetaData));
+            return Task.FromResult<ITaskResponse>(new IOTaskResponse(currentTime, endTime1, -1, "Invalid input argument. Expected a string representing data location.", StatusId.Failure, string.Empty, MetaData));
         }
     }
 
@@ -47,7 +47,7 @@ namespace CDXCore.Samples.Tasks
 
         public string TaskDescription => "This is a sample task for demonstration purposes.";
 
-        public Guid TaskGuid => Guid.NewGuid();
+        public Guid TaskGuid { get; } = Guid.NewGuid();
 
         public Version TaskVersion => new Version("1.0.0");
 

@@ -59,7 +59,7 @@ namespace CDXCore.Samples.Tasks
 
         public string TaskDescription => "This is a sample task for demonstration purposes.";
 
-        public Guid TaskGuid => Guid.NewGuid();
+        public Guid TaskGuid { get; } = Guid.NewGuid();
 
         public Version TaskVersion => new Version("1.0.0");
 
