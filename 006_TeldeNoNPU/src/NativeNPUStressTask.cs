@@ -31,6 +31,10 @@ namespace TeldeNoNPU
         /// Read by the static DLL resolver, which has no instance to read from.
         /// </summary>
         private static string? _resolvedDependencyPath = null;
+        /// <summary>
+        /// The resolver can be registered once per assembly, so a retried setup skips it.
+        /// </summary>
+        private static bool _resolverRegistered = false;
 
         /// <summary>
         /// Bound lazily on first call, so the resolver registered in EnsureNPUDependenciesLoaded
@@ -88,7 +92,11 @@ namespace TeldeNoNPU
                 _resolvedDependencyPath = dependencyPath;
 
                 // Register a custom DLL import resolver that loads from our dependency path
-                NativeLibrary.SetDllImportResolver(typeof(NativeNPUStressTask).Assembly, ResolveDll);
+                if (!_resolverRegistered)
+                {
+                    NativeLibrary.SetDllImportResolver(typeof(NativeNPUStressTask).Assembly, ResolveDll);
+                    _resolverRegistered = true;
+                }
 
                 // Also call the native function to set the dependency path for any secondary loads
                 bool dependencyPathSet = SetNPUDependencyPath(dependencyPath);

@@ -111,7 +111,7 @@ namespace TeldeNoNPU.Managed
 
             _logger?.Normal((int)StatusId.Default, $"Initializing VitisAI with model: {modelPath}", nameof(AMDInferenceEngine));
 
-            var options = new SessionOptions();
+            using var options = new SessionOptions();
 
             // The compiled model cache is written into the data directory under a fixed key, so
             // runs share it.
@@ -211,7 +211,7 @@ namespace TeldeNoNPU.Managed
             // 3*(32*y + x).
             using var image = new System.Drawing.Bitmap(imagePath);
             // Resize to 32x32 for CIFAR-100
-            var resized = new System.Drawing.Bitmap(image, new System.Drawing.Size(32, 32));
+            using var resized = new System.Drawing.Bitmap(image, new System.Drawing.Size(32, 32));
 
             // Convert to float array, R, G and B per pixel
             var data = new float[3 * 32 * 32];

@@ -126,6 +126,12 @@ public class ManagedAMDNPUStressTask : ICDXTask<NPUStressTestInput, NPUStressTas
                 statusMessage = "NPU Stress Test was cancelled";
                 status = StatusId.Cancelled;
             }
+            else if (result.FailedInferences > 0)
+            {
+                returnCode = 999001;
+                statusMessage = $"AMD NPU Stress Test failed: {result.FailedInferences} inferences failed, {result.TotalInferences} succeeded";
+                status = StatusId.Error;
+            }
             else
             {
                 returnCode = 227995902; // STRESS_TEST_SUCCESSFUL
@@ -270,9 +276,13 @@ public class ManagedAMDNPUStressTask : ICDXTask<NPUStressTestInput, NPUStressTas
     {
         // Only the first processor returned is read. A null Name gives "Unknown CPU".
         using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_Processor");
-        foreach (ManagementObject queryObj in searcher.Get())
+        using ManagementObjectCollection processors = searcher.Get();
+        foreach (ManagementObject queryObj in processors)
         {
-            return queryObj["Name"]?.ToString() ?? "Unknown CPU";
+            using (queryObj)
+            {
+                return queryObj["Name"]?.ToString() ?? "Unknown CPU";
+            }
         }
         return "Unknown CPU";
     }

@@ -53,9 +53,8 @@ public class ManagedQNNNPUStressTask : CDXCore.Interfaces.ICDXTask<NPUStressTest
         IProgress<int> progress,
         NPUStressTestInput input)
     {
-        // Unlike the other tasks, _cancelFlag is not reset here. After one Cancel() call, every
-        // later run on this instance ends its loop at once and reports cancelled.
         _startTime = DateTime.UtcNow;
+        _cancelFlag = 0;
         int returnCode = 995909001;
         string statusMessage = "Unknown error";
         bool success = false;
@@ -116,6 +115,12 @@ public class ManagedQNNNPUStressTask : CDXCore.Interfaces.ICDXTask<NPUStressTest
                 returnCode = 725995801; // STRESS_TEST_CANCELLED
                 statusMessage = "NPU Stress Test was cancelled";
                 status = StatusId.Cancelled;
+            }
+            else if (result.FailedInferences > 0)
+            {
+                returnCode = 999001;
+                statusMessage = $"QNN NPU Stress Test failed: {result.FailedInferences} inferences failed, {result.TotalInferences} succeeded";
+                status = StatusId.Error;
             }
             else
             {
@@ -220,7 +225,7 @@ public class ManagedQNNNPUStressTask : CDXCore.Interfaces.ICDXTask<NPUStressTest
                 catch (Exception ex)
                 {
                     // Failures are counted and logged, add no latency sample, and do not stop the
-                    // loop.
+                    // loop; any failure fails the run.
                     Interlocked.Increment(ref failedInferences);
                     _logger?.Normal(0, $"Inference failed: {ex.Message}", "ManagedQNNStress");
                 }
@@ -245,7 +250,7 @@ public class ManagedQNNNPUStressTask : CDXCore.Interfaces.ICDXTask<NPUStressTest
     }
 
     /// <summary>
-    /// Also stops future runs, because ExecuteAsync never clears the flag.
+    /// Stops the current run; the next ExecuteAsync clears the flag.
     /// </summary>
     public void Cancel()
     {
