@@ -106,9 +106,10 @@ namespace BrataLio
             }
             catch (Exception ex)
             {
-                // Execution errors are only logged; final stays empty, and the parse step below
-                // reports it as a wrapper error.
+                // Execution errors are logged and passed on, so the run is reported as not able to
+                // start.
                 _logger?.Error(0, $"Exception occurred during GPU Stress Test execution: {ex.Message}", "GPUStressTaskWrapper");
+                throw;
             }
             finally
             {
@@ -224,8 +225,7 @@ namespace BrataLio
         catch (Exception ex)
         {
             _logger?.Error(0, $"Exception occurred in ExecuteAsync - Error to start GPU Stress Test: {ex.Message}", "GPUStressTaskWrapper");
-            // This is reached only if setup before or around the native call throws outside the
-            // inner catch.
+            // Reached when setup or the native call throws.
             errorCodeForIntel = 477995800;
             returnMessage = "Test not able to start";
             cdxStatus = StatusId.Failed;

@@ -108,9 +108,10 @@ namespace BrataLio
             }
             catch (Exception ex)
             {
-                // Execution errors are only logged; final stays empty and the parse step below
-                // turns that into a Skipped result.
+                // Execution errors are logged and passed on, so the run is reported as not able to
+                // start.
                 _logger?.Error(0, $"Exception occurred during Video Memory Test execution: {ex.Message}", "VideoMemoryTaskWrapper");
+                throw;
             }
             finally
             {
