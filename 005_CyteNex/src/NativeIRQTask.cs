@@ -93,7 +93,7 @@ namespace CyteNex
             _logger.Normal(0, "NICIRQTest - NIC IRQ Test started executing ");
 
             _startTime = DateTime.UtcNow;
-            _logger.Normal(0, "NICIRQTest - Start Time of the test : ", _startTime.ToString());
+            _logger.Normal(0, $"NICIRQTest - Start Time of the test : {_startTime}");
 
             // A null progress sink is allowed; reports are then dropped.
             ProgressCallback nicProgCallback = (p) =>
@@ -137,6 +137,7 @@ namespace CyteNex
             catch (Exception ex)
             {
                _logger.Error(0, "NICIRQTest - Test Execution Failed, not able to run/load native c++ dll  with exception : " + ex.Message);
+               throw;
             }
             finally
             {
@@ -156,13 +157,12 @@ namespace CyteNex
             }
 
             _endTime = DateTime.UtcNow;
-            _logger.Normal(0, "NICIRQTest - End Time of the test : ", _endTime.ToString());
+            _logger.Normal(0, $"NICIRQTest - End Time of the test : {_endTime}");
 
             try
             {
-               // An empty result, after a load or call failure above, makes Parse throw, which
-               // leads to the parse-error code below.
-               var json = JsonDocument.Parse(nativeTestResult);
+               // An empty result makes Parse throw, which leads to the parse-error code below.
+               using var json = JsonDocument.Parse(nativeTestResult);
                if (json.RootElement.TryGetProperty("returnCode", out var returnCodeElem))
                {
                   // The return code may arrive as a number or a numeric string; anything else
@@ -255,7 +255,7 @@ namespace CyteNex
          {
             _logger.Error(0, "NICIRQTest - Error to Start the NIC IRQ Test: " + ex.Message);
 
-            // Reached only for failures outside the inner handlers, such as pinning or
+            // Reached when the native call fails, or for failures such as pinning or
             // registration.
             returnCode = 477995800;
             returnMessage = "Test Not able to Start";

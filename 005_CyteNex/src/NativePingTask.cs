@@ -101,7 +101,7 @@ namespace CyteNex
             _logger.Normal(0, "NICPingTest - NIC Ping Test started executing ");
 
             _startTime = DateTime.UtcNow;
-            _logger.Normal(0, "NICPingTest - Start Time of the test : ", _startTime.ToString());
+            _logger.Normal(0, $"NICPingTest - Start Time of the test : {_startTime}");
 
             ProgressCallback nicProgCallback = (p) =>
             {
@@ -141,6 +141,7 @@ namespace CyteNex
             catch (Exception ex)
             {
                _logger.Error(0, "NICPingTest - Test Execution Failed, not able to run/load native c++ dll  with exception : " + ex.Message);
+               throw;
             }
             finally
             {
@@ -160,13 +161,12 @@ namespace CyteNex
             }
 
             _endTime = DateTime.UtcNow;
-            _logger.Normal(0, "NICPingTest - End Time of the test : ", _endTime.ToString());
+            _logger.Normal(0, $"NICPingTest - End Time of the test : {_endTime}");
 
             try
             {
-               // An empty result after a native failure makes Parse throw, which maps to the
-               // parse-error code.
-               var json = JsonDocument.Parse(nativeTestResult);
+               // An empty result makes Parse throw, which maps to the parse-error code.
+               using var json = JsonDocument.Parse(nativeTestResult);
                if (json.RootElement.TryGetProperty("returnCode", out var returnCodeElem))
                {
                   if (returnCodeElem.ValueKind == JsonValueKind.Number)
@@ -256,7 +256,7 @@ namespace CyteNex
          {
             _logger.Error(0, "NICPingTest - Error to Start the NIC Ping Test: " + ex.Message);
 
-            // Reached only for failures outside the inner handlers.
+            // Reached when the native call fails, or for failures outside the inner handlers.
             returnCode = 477995800;
             returnMessage = "Test Not able to Start";
             taskStatus = StatusId.ExecutionError;

@@ -116,7 +116,7 @@ namespace CyteNex
             {
                 _logger.Normal(0, $"NICROMTest - NIC ROM Test started executing ");
                 _startTime = DateTime.UtcNow;
-                _logger.Normal(0, $"NICROMTest - Start Time of the test : ", _startTime.ToString());
+                _logger.Normal(0, $"NICROMTest - Start Time of the test : {_startTime}");
 
                 // Runs on whatever thread the native code calls back on. A null progress sink
                 // silently drops updates.
@@ -162,9 +162,9 @@ namespace CyteNex
                 }
                 catch (Exception ex)
                 {
-                    // After a load or call failure, final stays empty, and the parse step below
-                    // turns that into the 777995826 parse-error result.
+                    // A load or call failure is passed on and reported as not able to start.
                     _logger.Error(0, $"NICROMTest - Test Execution Failed, not able to run/load native c++ dll  with exception : {ex.Message}");
+                    throw;
                 }
                 finally
                 {
@@ -179,7 +179,7 @@ namespace CyteNex
                 }
 
                 _endTime = DateTime.UtcNow;
-                _logger.Normal(0, $"NICROMTest - End Time of the test : ", _endTime.ToString());
+                _logger.Normal(0, $"NICROMTest - End Time of the test : {_endTime}");
 
                 // Parse JSON result and safely assign values
                 try
@@ -187,7 +187,8 @@ namespace CyteNex
 
                     // An empty or non-JSON string throws here and is handled by the parse-error
                     // branch.
-                    var nativeResult = System.Text.Json.JsonDocument.Parse(final).RootElement;
+                    using var nativeDocument = System.Text.Json.JsonDocument.Parse(final);
+                    var nativeResult = nativeDocument.RootElement;
 
                     // The return code may come as a JSON number or as a numeric string, for
                     // example "277995714". Anything else becomes -1.
@@ -274,8 +275,8 @@ namespace CyteNex
             catch (Exception ex)
             {
                 _logger.Error(0, $"NICROMTest - Error to Start the NIC ROM Test: {ex.Message}");
-                // Reached only when setup before the parse step throws, for example while
-                // allocating handles.
+                // Reached when the native call, or setup before the parse step, throws, for example
+                // while allocating handles.
                 _returnCode = 477995800;
                 _returnMessage = "Test Not able to Start";
                 _statusId = StatusId.Failed;

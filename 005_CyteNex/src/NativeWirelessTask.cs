@@ -195,6 +195,7 @@ namespace CyteNex
                 catch (Exception ex)
                 {
                     _logger?.Error(0, $"{testTypeName} - Test Execution Failed: {ex.Message}");
+                    throw;
                 }
                 finally
                 {
@@ -211,7 +212,8 @@ namespace CyteNex
                 // Parse native result JSON
                 try
                 {
-                    var nativeResult = System.Text.Json.JsonDocument.Parse(final).RootElement;
+                    using var nativeDocument = System.Text.Json.JsonDocument.Parse(final);
+                    var nativeResult = nativeDocument.RootElement;
 
                     // _resultCode is still -1 at this point, so this log entry is written with
                     // that value.
