@@ -78,7 +78,7 @@ namespace SydeZo
 
             CPUExtendedStressTaskResult cpuExtendedStressResult;
 
-            // The outer catch covers failures before or outside the native call, such as handle
+            // The outer catch covers failures of the native call and around it, such as handle
             // allocation, and reports them with the "test rejected" code 477995800.
             try
             {
@@ -142,9 +142,10 @@ namespace SydeZo
                 }
                 catch (Exception ex)
                 {
-                    // The exception is only logged. final stays empty, so the parse step below
-                    // turns this case into the parse-error code 777995826.
+                    // The exception is logged and passed on, so the run is reported as rejected
+                    // with 477995800.
                     _logger?.Error(0, "Exception occurred during CPU ExtendedStress Test execution: " + ex.Message, "CPUExtendedStressTaskWrapper");
+                    throw;
                 }
                 finally
                 {
@@ -156,7 +157,7 @@ namespace SydeZo
                     if (delegateHandle.IsAllocated) delegateHandle.Free();
                 }
 
-                // Taken after the native call, whether it returned or threw.
+                // Taken after the native call has returned.
                 endTime = DateTime.UtcNow;
 
                 try

@@ -77,7 +77,7 @@ namespace SydeZo
             CPUSpeedTaskResult cpuSpeedResult;
 
 
-            // Exceptions outside the native call and its parsing, such as GCHandle allocation
+            // Exceptions outside the parsing, such as GCHandle allocation or the native call
             // failing, are reported with 477995800 and a Faulted state.
             try
             {
@@ -132,9 +132,9 @@ namespace SydeZo
                 }
                 catch (Exception ex)
                 {
-                    // Only logged. final remains empty, and the empty-result check below converts
-                    // this into the parse-error code 777995826.
+                    // Logged and passed on, so the run is reported as rejected with 477995800.
                     _logger?.Error(0, "Exception occurred during CPU Speed Test execution: " + ex.Message, "CPUSpeedTaskWrapper");
+                    throw;
                 }
                 finally
                 {
@@ -146,7 +146,7 @@ namespace SydeZo
                     if (delegateHandle.IsAllocated) delegateHandle.Free();
                 }
 
-                // Marks the end of the native run, including runs that threw.
+                // Marks the end of the native run.
                 endTime = DateTime.UtcNow;
 
                 try

@@ -74,8 +74,8 @@ namespace SydeZo
 
             CPUStressTaskResult cpuStressResult;
 
-            // The outer catch handles failures outside the native run, such as handle allocation,
-            // with 477995800 and a Faulted state.
+            // The outer catch handles failures of the native run and around it, such as handle
+            // allocation, with 477995800 and a Faulted state.
             try
             {
                 // Pin a managed callback delegate so native can call us
@@ -129,9 +129,9 @@ namespace SydeZo
                 }
                 catch (Exception ex)
                 {
-                    // Swallowed after logging. The empty final then yields the parse-error code
-                    // 777995826.
+                    // Logged and passed on, so the run is reported as rejected with 477995800.
                     _logger?.Error(0, "Exception occurred during CPU Stress Test execution: " + ex.Message, "CPUStressTaskWrapper");
+                    throw;
                 }
                 finally
                 {
@@ -143,7 +143,7 @@ namespace SydeZo
                     if (delegateHandle.IsAllocated) delegateHandle.Free();
                 }
 
-                // Recorded after the native call whether it succeeded or threw.
+                // Recorded after the native call has returned.
                 endTime = DateTime.UtcNow;
 
                 try
