@@ -51,7 +51,7 @@ namespace CDXCore.Samples.Tasks
         public string TaskDescription => "A sample hardware test task for demonstration purposes.";
 
         /// <summary>
-        /// Each read returns a fresh Guid, so two reads of the same instance never compare equal.
+        /// A new Guid is generated for each instance.
         /// </summary>
         public Guid TaskGuid { get; } = Guid.NewGuid();
 

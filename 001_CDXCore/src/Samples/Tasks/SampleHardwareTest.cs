@@ -64,7 +64,7 @@ namespace CDXCore.Samples.Tasks
         public string TaskDescription => "A sample hardware test task for demonstration purposes.";
 
         /// <summary>
-        /// Each read returns a new Guid, so the ID is not stable across reads.
+        /// A new Guid is generated for each instance.
         /// </summary>
         public Guid TaskGuid { get; } = Guid.NewGuid();
 
