@@ -1,15 +1,14 @@
-using CDXCore;
 using HP.Vision.Utils.Logging;
 using Microsoft.Extensions.Logging;
 
 namespace CDXCore;
 
+/// <summary>
+/// Adapter that forwards Microsoft.Extensions.Logging calls to the vendor logger given in the
+/// constructor.
+/// </summary>
 public partial class VisionLoggerWrapper : ILogger<VisionLoggerWrapper>
 {
-    /// <summary>
-    /// Adapter that forwards Microsoft.Extensions.Logging calls to the vendor logger given in the
-    /// constructor.
-    /// </summary>
     private HP.Vision.Utils.Logging.ILogger _logger;
 
     public VisionLoggerWrapper(HP.Vision.Utils.Logging.ILogger logger)

@@ -31,13 +31,10 @@ namespace CDXCore.BaseClasses
         {
             this.internalDevice = device;
 
-            if (taskResponses != null)
+            if (taskResponses != null && taskResponses.Count > 0)
             {
-                if (taskResponses != null && taskResponses.Count > 0)
-                {
-                    // The last response in the list is taken as the diagnostic response.
-                    this.DiagnosticResponse = taskResponses.Last();
-                }
+                // The last response in the list is taken as the diagnostic response.
+                this.DiagnosticResponse = taskResponses.Last();
             }
         }
 

@@ -15,8 +15,7 @@ namespace CDXCore.BaseClasses
         protected TaskResponse GetNewTaskResponse(DateTime startTime, StatusId status, string errorDescription, int returnCode, string duid = "")
         {
             // The duid argument is ignored; the end time is the moment this response is built.
-            var taskResponse = new TaskResponse(MetaData.TaskName, MetaData.TaskDescription, errorDescription, startTime, DateTime.UtcNow, MetaData.TaskGuid, MetaData.TaskVersion, status, returnCode, SolutionType.Undefined, "", 0);
-            return taskResponse;
+            return new TaskResponse(MetaData.TaskName, MetaData.TaskDescription, errorDescription, startTime, DateTime.UtcNow, MetaData.TaskGuid, MetaData.TaskVersion, status, returnCode, SolutionType.Undefined, "", 0);
         }
 
         protected string GetCurrentAssemblyVersion()

@@ -122,13 +122,13 @@ namespace CDXCore.BaseClasses
             if (localCode.Length > 6)
             {
                 // Keeps the last six characters, e.g. "123456789" becomes "456789".
-                localCode = localCode.ToString().Substring(localCode.ToString().Length - 6);
+                localCode = localCode.Substring(localCode.Length - 6);
             }
 
             // int.Parse throws on non-numeric input; this method does not catch it.
             if (int.Parse(localCode) < 0)
             {
-                translation = _translationManager.GetDisplayMessage($"CDXReturnCode_000004");
+                translation = _translationManager.GetDisplayMessage("CDXReturnCode_000004");
             }
             else
             {
@@ -160,30 +160,27 @@ namespace CDXCore.BaseClasses
         }
         private ReturnCode GetDeserializeMessage(string message)
         {
-            ReturnCode translation = new ReturnCode("-1", "", "", "", "", "");
+            ReturnCode returnCode = new ReturnCode("-1", "", "", "", "", "");
             if (!string.IsNullOrEmpty(message))
             {
                 try
                 {
-                    translation = JsonConvert.DeserializeObject<ReturnCode>(message);
+                    returnCode = JsonConvert.DeserializeObject<ReturnCode>(message);
                 }
                 catch
                 {
                     // Malformed message JSON is replaced by message 000016.
-                    translation = JsonConvert.DeserializeObject<ReturnCode>(_translationManager.GetDisplayMessage("CDXReturnCode_000016"));
+                    returnCode = JsonConvert.DeserializeObject<ReturnCode>(_translationManager.GetDisplayMessage("CDXReturnCode_000016"));
                 }
             }
-            return translation;
+            return returnCode;
         }
 
         private string BuildBusinessLogicCode(string code, ReturnCodeSeverity severity)
         {
-            string finalcode = "";
-            {
-                // Severity digit, then "08", then the code; e.g. severity 1 and code "000123" give
-                // "108000123". Any result not nine characters long becomes empty.
-                finalcode = ((int)severity).ToString() + "08" + code;
-            }
+            // Severity digit, then "08", then the code; e.g. severity 1 and code "000123" give
+            // "108000123". Any result not nine characters long becomes empty.
+            string finalcode = ((int)severity).ToString() + "08" + code;
             if (finalcode.Length != 9)
             {
                 return string.Empty;

@@ -232,9 +232,9 @@ namespace CDXCore.BaseClasses
                     return;
                 }
 
-                // Severity 7 and above means the test failed; -1 from a code that is not nine
-                // digits also passes this check.
-                if (GetSeverityFromReturnCode(errorCode) < 7)  // We don't want a pass ID if the test fails.
+                // Warning severity and above means the test failed; -1 from a code that is not
+                // nine digits also passes this check.
+                if (GetSeverityFromReturnCode(errorCode) < (int)ReturnCodeSeverity.Warning)  // We don't want a pass ID if the test fails.
                 {
                     string testType = "-1";
                     // Some names here, such as the CDXTester DLLs, have a pass type but no failure

@@ -87,7 +87,6 @@ public class TaskResponse : ITaskResponse
         _solutionType = solutionType;
         _duid = duid;
         _serviceCode = serviceCode;
-        _taskVersion = version;
         TaskMetaData = new TaskMetaData(name, description, testId, version);
     }
 
@@ -110,7 +109,6 @@ public class TaskResponse : ITaskResponse
             _serviceCode = inComing.ServiceCode;
             _resultCode = inComing.ResultCode;
             _solutionType = inComing.SolutionType;
-            _taskVersion = inComing.TaskVersion;
             TaskMetaData = inComing.TaskMetaData;
         }
     }

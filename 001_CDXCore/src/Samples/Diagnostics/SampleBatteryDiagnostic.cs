@@ -107,7 +107,7 @@ namespace CDXCore.Samples.Diagnostics
             ITranslationManager translationManager = null!;
             IReturnCodeMapper returnCodeMapper = new CDXResourceMapper(translationManager, DiagnosticModule.Battery);
             WinDiagsEncoder winDiagsEncoder = new WinDiagsEncoder(_loggerFactory);
-            DiagnosticID.WinDiagsVersionInfo WinDiagsVersion = new()
+            DiagnosticID.WinDiagsVersionInfo winDiagsVersion = new()
             {
                 TestId = 999,
                 TestType = 1
@@ -118,8 +118,8 @@ namespace CDXCore.Samples.Diagnostics
                 ITaskResponse res = await task.ExecuteAsync(cancellationToken, progress, input);
                 taskResponses.Add(res);
                 // Result codes are mapped as their decimal text, for example -1 becomes "-1".
-                ReturnCode prob = returnCodeMapper.MapReturnCode(res.ResultCode.ToString());
-                DiagnosticID id = new DiagnosticID(_loggerFactory, res, prob, winDiagsEncoder, WinDiagsVersion, appMetaData);
+                ReturnCode returnCode = returnCodeMapper.MapReturnCode(res.ResultCode.ToString());
+                DiagnosticID id = new DiagnosticID(_loggerFactory, res, returnCode, winDiagsEncoder, winDiagsVersion, appMetaData);
 
 
                 // One telemetry event is written per task, after its response is recorded.

@@ -12,10 +12,10 @@ namespace CDXCore.Samples.Diagnostics
         private readonly IList<ITaskResponse> _taskResponses;
         private readonly StatusId _overallResult;
         public ITaskResponse? _overallResponse;
-        public SampleDiagnosis(IList<ITaskResponse>? keyValuePairs, ITaskMetaData diagMetaData)
+        public SampleDiagnosis(IList<ITaskResponse>? taskResponses, ITaskMetaData diagMetaData)
         {
             // A null list is kept as empty, giving NoIssuesDetected.
-            _taskResponses = keyValuePairs ?? new List<ITaskResponse>();
+            _taskResponses = taskResponses ?? new List<ITaskResponse>();
             TaskResponses = _taskResponses;
             DiagnosticMetaData = diagMetaData;
         }

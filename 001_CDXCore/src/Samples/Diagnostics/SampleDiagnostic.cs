@@ -33,7 +33,7 @@ namespace CDXCore.Samples.Diagnostics
             // Asks the caller which tasks to run, showing the names from the list.
             var additional = await _getAdditional.VerifyUserWantsToRunTasks("Task list is: " + string.Join(", ", tasks.Select(t => t.MetaData.TaskName)) + ".  Provide list to run");
             // Only the tasks the caller named stay in the list. A null answer throws here.
-            var result = tasks.RemoveAll(t => !additional!.Contains(t.MetaData.TaskName));
+            tasks.RemoveAll(t => !additional!.Contains(t.MetaData.TaskName));
 
             foreach (ICDXTask<object, ITaskResponse, ITaskMetaData> task in tasks)
             {

@@ -14,15 +14,15 @@ namespace CDXCore.Samples.Diagnostics
         private readonly IGetAddtionalTasks _getAdditional;
         private ICDXTask<object, ITaskResponse, ITaskMetaData> _task;
         private IList<IDevice> _deviceList;
-        private readonly IDeviceCollector _dc;
+        private readonly IDeviceCollector _deviceCollector;
         private readonly IEventWriter _eventWriter;
         private readonly ISampleHardwareTaskFactory _factory;
 
         public SampleDiagnosticMetaData MetaData { get; } = new SampleDiagnosticMetaData();
 
-        public SampleHardwareDiagnostic(IDeviceCollector dc, IEventWriter eventWriter, ISampleHardwareTaskFactory factory)
+        public SampleHardwareDiagnostic(IDeviceCollector deviceCollector, IEventWriter eventWriter, ISampleHardwareTaskFactory factory)
         {
-            _dc = dc;
+            _deviceCollector = deviceCollector;
             _eventWriter = eventWriter;
             _factory = factory;
         }
@@ -37,7 +37,7 @@ namespace CDXCore.Samples.Diagnostics
             // came back empty.
             if (_deviceList == null || _deviceList.Count <= 0)
             {
-                _deviceList = await _dc.CollectDevicesAsync();
+                _deviceList = await _deviceCollector.CollectDevicesAsync();
             }
 
             foreach (IDevice device in _deviceList)
@@ -48,15 +48,15 @@ namespace CDXCore.Samples.Diagnostics
                 _task = _factory.GetTask((StorageDevice)device);
                 // Tasks that are not this exact generic shape, or whose metadata is null, are
                 // skipped without producing a response.
-                if (_task is ICDXTask<object, SampleHardwareTestResponse, SampleHardwareTestMetaData> val)
+                if (_task is ICDXTask<object, SampleHardwareTestResponse, SampleHardwareTestMetaData> hardwareTask)
                 {
-                    var md = val.MetaData;
+                    var metaData = hardwareTask.MetaData;
 
-                    if (md != null && md.SupportedDevices.Contains(device.Name))
+                    if (metaData != null && metaData.SupportedDevices.Contains(device.Name))
                     {
                         // Tasks run one after another, and each receives the same cancellation
                         // token and progress reporter.
-                        ITaskResponse response = await val.ExecuteAsync(cancellationToken, progress, device);
+                        ITaskResponse response = await hardwareTask.ExecuteAsync(cancellationToken, progress, device);
                         taskResponseList.Add(response);
 
                     }

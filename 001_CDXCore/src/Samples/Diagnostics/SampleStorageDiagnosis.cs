@@ -10,9 +10,9 @@ namespace CDXCore.Samples.Diagnostics
     {
         private readonly IDictionary<ITaskMetaData, ITaskResponse> _taskResponses;
         private readonly StatusId _overallResult;
-        public SampleStorageDiagnosis(IList<ITaskResponse>? keyValuePairs, ITaskMetaData metadata)
+        public SampleStorageDiagnosis(IList<ITaskResponse>? taskResponses, ITaskMetaData metadata)
         {
-            TaskResponses = keyValuePairs;
+            TaskResponses = taskResponses;
             DiagnosticMetaData = metadata;
         }
         public StatusId OverallResult { get { return IsIssueFound(); } }

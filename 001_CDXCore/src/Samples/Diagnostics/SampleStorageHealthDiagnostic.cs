@@ -30,18 +30,18 @@ namespace CDXCore.Samples.Diagnostics
             IList<ITaskResponse> taskResponses = new List<ITaskResponse>();
             // Every task is created before any of them runs, so a factory failure stops the run
             // before any test executes.
-            IList<ICDXTask<object, ITaskResponse, ITaskMetaData>> IdiagnositcTaskList = new List<ICDXTask<object, ITaskResponse, ITaskMetaData>>();
+            IList<ICDXTask<object, ITaskResponse, ITaskMetaData>> diagnosticTaskList = new List<ICDXTask<object, ITaskResponse, ITaskMetaData>>();
 
             //Sample Test only
             foreach (var device in _devices)
             {
                 var storageTask = _factory.GetTask(device);
 
-                IdiagnositcTaskList.Add(storageTask);
+                diagnosticTaskList.Add(storageTask);
                 
             }
 
-            foreach (var task in IdiagnositcTaskList)
+            foreach (var task in diagnosticTaskList)
             {
                 // Every task receives the same input diagnosis, not the device it was created for.
                 var response = await task.ExecuteAsync(cancellationToken, progress, input); 
