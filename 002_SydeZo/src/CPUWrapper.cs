@@ -69,7 +69,7 @@ namespace SydeZo
             // Timing starts after this log call. endTime is reset after the native call, so on an
             // early failure both stamps are close to the start time.
             _logger?.Normal(0, $"Entered ExecuteAsync() method with CPU Core Count: {input.coreCount}", "CPUExtendedStressTaskWrapper");
-            DateTime _startTime = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             DateTime endTime = DateTime.UtcNow;
             StatusId statusId = StatusId.success; // Status not really used in Vision
             Int32 returnCode = -1;
@@ -118,7 +118,7 @@ namespace SydeZo
                     });
 
                     // serialize input using an anonymous type
-                    var ueinput = new
+                    var extendedStressInput = new
                     {
                         input.coreCount,
                         input.stressSeconds,
@@ -132,7 +132,7 @@ namespace SydeZo
                     // Property names follow the anonymous type, e.g. coreCount 4 and stressSeconds
                     // 60 give {"coreCount":4,"stressSeconds":60,"fusion":0,"iterations":5,...}.
                     // Renaming a member changes the JSON key native receives.
-                    string jsonInput = JsonSerializer.Serialize(ueinput);
+                    string jsonInput = JsonSerializer.Serialize(extendedStressInput);
                     _logger?.Normal(0, "Starting CPU ExtendedStress Test with input: " + jsonInput, "CPUExtendedStressTaskWrapper");
 
                     // Run the native call off the thread pool to keep ExecuteAsync responsive
@@ -283,7 +283,7 @@ namespace SydeZo
 
             return new CPUExtendedStressTaskResponse(
                 this.cpuExtendedStressMetaData,
-                _startTime,
+                startTime,
                 endTime,
                 statusId,
                 returnCode,

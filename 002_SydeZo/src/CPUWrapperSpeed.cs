@@ -67,7 +67,7 @@ namespace SydeZo
             // The start time is taken after this log call. If the outer catch fires before the
             // native call, endTime stays at its initial value near the start.
             _logger?.Normal(0, $"Entered ExecuteAsync() method with CPU Core Count: {input.coreCount}", "CPUSpeedTaskWrapper");
-            DateTime _startTime = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             DateTime endTime = DateTime.UtcNow;
             StatusId statusId = StatusId.success; // Status not really used in Vision
             Int32 returnCode = -1;
@@ -272,7 +272,7 @@ namespace SydeZo
 
             return new CPUSpeedTaskResponse(
                 this.cpuSpeedMetaData,
-                _startTime,
+                startTime,
                 endTime,
                 statusId,
                 returnCode,

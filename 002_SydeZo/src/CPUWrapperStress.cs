@@ -65,7 +65,7 @@ namespace SydeZo
             // Both inputs are read here, before the try, so a null input throws out of
             // ExecuteAsync instead of producing a response.
             _logger?.Normal(0, $"Entered ExecuteAsync() method with CPU Core Count: {input.coreCount} and Stress Seconds: {input.stressSeconds}", "CPUStressTaskWrapper");
-            DateTime _startTime = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             DateTime endTime = DateTime.UtcNow;
             StatusId statusId = StatusId.success; // Status not really used in Vision
             Int32 returnCode = -1;
@@ -266,7 +266,7 @@ namespace SydeZo
 
             return new CPUStressTaskResponse(
                 this.cpuStressMetaData,
-                _startTime,
+                startTime,
                 endTime,
                 statusId,
                 returnCode,
