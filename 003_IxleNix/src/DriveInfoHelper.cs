@@ -108,7 +108,7 @@ namespace IxleNix
                 catch (Exception ex) 
                 {
                     // A failed read sets 0, so 0 here means unknown rather than a real reading.
-                    drive.Temperature = (short)0;
+                    drive.Temperature = 0;
                     _logger.Error(0, "SHSTest - Temperature Extraction got failed with : " + ex.Message);
                 }
               
@@ -205,7 +205,7 @@ namespace IxleNix
                 // NVMe health data takes priority over SMART when both are present.
                 if (driveInfo.NVMeHealthLog != null)
                 {
-                    driveInfo.SSDWearPercent = (int)driveInfo.NVMeHealthLog.PercentageUsed;
+                    driveInfo.SSDWearPercent = driveInfo.NVMeHealthLog.PercentageUsed;
                 }
                 else if (driveInfo.SMARTAttributes != null && driveInfo.SMARTAttributes.Count > 0)
                 {
@@ -227,7 +227,7 @@ namespace IxleNix
                         var deltaAttr = driveInfo.SMARTAttributes.FirstOrDefault(a => a.AttributeID == 177);
                         if (deltaAttr != null)
                         {
-                            driveInfo.SSDWearPercent = (int)deltaAttr.AttributeValue;
+                            driveInfo.SSDWearPercent = deltaAttr.AttributeValue;
                         }
                     }
                 }
@@ -251,7 +251,7 @@ namespace IxleNix
         {
             if (raw == null) return new NVMeHealthLog();
 
-            var log = new NVMeHealthLog
+            return new NVMeHealthLog
             {
                 CriticalWarning = raw.CriticalWarning,
                 AvailableSpaceLow = raw.AvailableSpaceLow,
@@ -290,8 +290,6 @@ namespace IxleNix
                 ErrorInfoLogEntryCount = DecodeCounter(raw.ErrorInfoLogEntryCount),
                 Reserved1 = DecodeCounter(raw.Reserved1)
             };
-
-            return log;
         }
 
         /// <summary>
@@ -342,7 +340,7 @@ namespace IxleNix
             if (raw == null)
                 return new SmartAttribute();
 
-            var attribute = new SmartAttribute
+            return new SmartAttribute
             {
                 AttributeID = raw.attributeID,
                 AttributeValue = raw.attributeValue,
@@ -366,8 +364,6 @@ namespace IxleNix
                 RawAttributeValue = DecodeRawAttributeValue(raw.rawAttributeValue),
                 VendorSpecific = DecodeVendorSpecific(raw.VendorSpecific)
             };
-
-            return attribute;
         }
         /// <summary>
         /// A null list gives an empty list, never null.

@@ -56,7 +56,7 @@ namespace IxleNix
         public async Task<DSTTaskResponse> ExecuteAsync(CancellationToken cancellationToken, IProgress<int> progress, DSTTestInput input)
         {
             _logger?.Normal(0, $"Entered ExecuteAsync() method with drive: {_device.DriveHandleStr}, test: {input.TestType}", "DSTTaskWrapper");
-            DateTime _startTime = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             DateTime endTime = DateTime.UtcNow;
 
             StatusId cdxStatus = StatusId.Success;
@@ -189,7 +189,7 @@ namespace IxleNix
 
             return new DSTTaskResponse(
                 dstMetaData,
-                _startTime,
+                startTime,
                 endTime,
                 cdxStatus,
                 returnCode,
