@@ -37,7 +37,7 @@ namespace BrataLio
             _logger = logger;
         }
 
-    #region Implementation of ICTTask
+    #region Implementation of ICDXTask
 
     /// <summary>
     /// Outcome order: Success needs a pass code and a Completed state; otherwise cancel state or
@@ -47,19 +47,19 @@ namespace BrataLio
     {
         _logger?.Normal(0, $"Entered ExecuteAsync() method with StressSeconds: {input.stressSeconds}, GPU: {input.graphicsName}", "GPUStressTaskWrapper");
         // Both times start now, so a failure before the native call reports a zero duration.
-        DateTime _startTime = DateTime.UtcNow;
+        DateTime startTime = DateTime.UtcNow;
         DateTime endTime = DateTime.UtcNow;
         
         StatusId cdxStatus = StatusId.Success;
-        int errorCodeForIntel = -1; 
+        int returnCode = -1; 
         string returnMessage = "Unknown";
-        bool Success = false;
+        bool success = false;
         GPUStressTaskResult taskResult;
         try
         {
            
             // Prepare native progress callback
-            ProgressCallback cstProgCallback = (int p) =>
+            ProgressCallback gpuProgCallback = (int p) =>
             {
                 try { progress?.Report(p); }
                 catch (Exception ex) { _logger?.Warn(0, "Progress callback error: " + ex.Message, "GPUStressTaskWrapper"); }
@@ -67,7 +67,7 @@ namespace BrataLio
 
             // The handle keeps the delegate alive while native code may call it; it is freed only
             // after the native call has returned.
-            GCHandle delegateHandle = GCHandle.Alloc(cstProgCallback);
+            GCHandle delegateHandle = GCHandle.Alloc(gpuProgCallback);
 
             string final = string.Empty;
             byte cancelFlag = 0;
@@ -79,7 +79,7 @@ namespace BrataLio
 
             try
             {
-                // a. First register the cancellation callback. It responds by writing the native cancel flag.
+                // First register the cancellation callback. It responds by writing the native cancel flag.
                 registration = cancellationToken.Register(() =>
                 {
                     _logger?.Normal(0, "Cancellation requested → setting native cancel flag.", "GPUStressTaskWrapper");
@@ -87,7 +87,7 @@ namespace BrataLio
                     Marshal.WriteByte(cancelPtr, 0, 1);
                 });
 
-                //b. Build JSON input and marshal to native
+                // Build JSON input and marshal to native
                 string jsonInput = JsonSerializer.Serialize(new
                 {
                     stressSeconds = input.stressSeconds,
@@ -99,7 +99,7 @@ namespace BrataLio
                 // held for the length of the stress run.
                 final = await Task.Run(() =>
                 {
-                    var resultPtr = RunNonFusionGPUStressTest(jsonInput, cstProgCallback, cancelPtr);
+                    var resultPtr = RunNonFusionGPUStressTest(jsonInput, gpuProgCallback, cancelPtr);
                     // convert returned UTF-16 pointer/string to a managed string
                     return Marshal.PtrToStringUni(resultPtr);
                 });
@@ -147,16 +147,16 @@ namespace BrataLio
                     // returnCode may come as a number or a numeric string; anything else, or a
                     // missing value, becomes -1, which is not a pass code.
                     if (rcEl.ValueKind == JsonValueKind.Number)
-                        errorCodeForIntel = rcEl.GetInt32();
+                        returnCode = rcEl.GetInt32();
                     else if (rcEl.ValueKind == JsonValueKind.String && int.TryParse(rcEl.GetString(), out var parsedRc))
-                        errorCodeForIntel = parsedRc;
+                        returnCode = parsedRc;
                     else
-                        errorCodeForIntel = -1;
+                        returnCode = -1;
                 }
                 else
-                    errorCodeForIntel = -1;
+                    returnCode = -1;
 
-                _logger?.Normal(errorCodeForIntel, "GPU Stress Test completed with result: " + final, "GPUStressTaskWrapper");
+                _logger?.Normal(returnCode, "GPU Stress Test completed with result: " + final, "GPUStressTaskWrapper");
                 // Parse other fields.
                 returnMessage = root.TryGetProperty("returnMessage", out var msgEl) ? (msgEl.GetString() ?? string.Empty) : string.Empty;
                 var state = root.TryGetProperty("state", out var stateEl) ? (stateEl.GetString() ?? "UNKNOWN") : "UNKNOWN";
@@ -167,28 +167,28 @@ namespace BrataLio
                 string gpuDataString = root.TryGetProperty("gpuData", out var gdEl) ? gdEl.GetRawText() : string.Empty;
 
                 //Apply business decisioning using state/errorCode
-                bool passingcodes = (errorCodeForIntel == 255995816) || (errorCodeForIntel == 255995815); // Pass codes
+                bool passingCodes = (returnCode == 255995816) || (returnCode == 255995815); // Pass codes
                 // The state must match the Completed name exactly, ignoring case, or the run
                 // cannot pass whatever its code.
                 bool completed = string.Equals(state, ExcecutionState.Completed.ToString(), StringComparison.OrdinalIgnoreCase); // Test reported OK
 
-                Success = passingcodes && completed;
+                success = passingCodes && completed;
                 taskResult = new GPUStressTaskResult
                 {
-                    Success = Success,
+                    Success = success,
                     Message = returnMessage,
-                    ReturnCode = errorCodeForIntel,
+                    ReturnCode = returnCode,
                     State = state,
                     Progress = progressInt,
                     GpuData = gpuDataString
                 };
 
-                if (Success)
+                if (success)
                 {
                     cdxStatus = StatusId.Success;
                 }
                 else if (string.Equals(state, ExcecutionState.Cancelled.ToString(), StringComparison.OrdinalIgnoreCase)
-                         || errorCodeForIntel == 755995800) // Cancel code
+                         || returnCode == 755995800) // Cancel code
                 {
                     cdxStatus = StatusId.Cancelled;
                 }
@@ -209,14 +209,14 @@ namespace BrataLio
             {
                 _logger?.Error(0, $"Error parsing GPU Stress Test JSON: {ex.Message}", "GPUStressTaskWrapper");
                 // Fallback if returning null or, if needed, unparseable JSON
-                errorCodeForIntel = 777995826; // wrapper error
+                returnCode = 777995826; // wrapper error
                 returnMessage = "Failed to parse native test result in the test wrapper.";
                 cdxStatus = StatusId.Failed;
                 taskResult = new GPUStressTaskResult
                 {
                     Success = false,
                     Message = returnMessage,
-                    ReturnCode = errorCodeForIntel,
+                    ReturnCode = returnCode,
                     State = ExcecutionState.Failed.ToString(), // Closest state
                     Progress = 0
                 };
@@ -226,24 +226,24 @@ namespace BrataLio
         {
             _logger?.Error(0, $"Exception occurred in ExecuteAsync - Error to start GPU Stress Test: {ex.Message}", "GPUStressTaskWrapper");
             // Reached when setup or the native call throws.
-            errorCodeForIntel = 477995800;
+            returnCode = 477995800;
             returnMessage = "Test not able to start";
             cdxStatus = StatusId.Failed;
             taskResult = new GPUStressTaskResult
             {
                 Success = false,
                 Message = returnMessage,
-                ReturnCode = errorCodeForIntel,
+                ReturnCode = returnCode,
                 State = ExcecutionState.Failed.ToString(),
                 Progress = 0
             };
         }
         return new GPUStressTaskResponse(
-            (ITaskMetaData)gpuStressMetaData,
-            _startTime,
+            gpuStressMetaData,
+            startTime,
             endTime,
             cdxStatus,
-            errorCodeForIntel,
+            returnCode,
             returnMessage,
             taskResult,
             "",  // ScanCode

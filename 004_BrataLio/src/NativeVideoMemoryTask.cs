@@ -38,7 +38,7 @@ namespace BrataLio
             _logger = logger;
         }
 
-    #region Implementation of ICTTask
+    #region Implementation of ICDXTask
 
     /// <summary>
     /// Input is ignored because the native memory test takes no parameters. The outcome maps to
@@ -48,12 +48,12 @@ namespace BrataLio
     public async Task<DecoupledVideoMemoryDiagnostic.VideoMemoryTaskResponse> ExecuteAsync(CancellationToken cancellationToken, IProgress<int> progress, object input)
     {
         _logger?.Normal(0, "Entered ExecuteAsync() for Video Memory Test", "VideoMemoryTaskWrapper");
-        DateTime _startTime = DateTime.UtcNow;
+        DateTime startTime = DateTime.UtcNow;
         // End time starts equal to start time so an early failure reports zero duration.
-        DateTime endTime = _startTime;
+        DateTime endTime = startTime;
 
         StatusId cdxStatus = StatusId.Success;
-        int errorCodeForIntel = -1;
+        int returnCode = -1;
         string returnMessage = "Unknown";
         // Preset to a neutral result so taskResult is assigned on every path before the response
         // is built.
@@ -69,7 +69,7 @@ namespace BrataLio
         try
         {
             // Prepare native progress callback
-            ProgressCallback cstProgCallback = (int p) =>
+            ProgressCallback videoMemoryProgCallback = (int p) =>
             {
                 try { progress?.Report(p); }
                 catch (Exception ex) { _logger?.Warn(0, "Progress callback error: " + ex.Message, "VideoMemoryTaskWrapper"); }
@@ -77,7 +77,7 @@ namespace BrataLio
 
             // The handle keeps the delegate alive while native code may call it; it is freed only
             // after the native call has returned.
-            GCHandle delegateHandle = GCHandle.Alloc(cstProgCallback);
+            GCHandle delegateHandle = GCHandle.Alloc(videoMemoryProgCallback);
 
             string final = string.Empty;
             byte cancelFlag = 0;
@@ -89,7 +89,7 @@ namespace BrataLio
 
             try
             {
-                // a. First register the cancellation callback. It responds by writing the native cancel flag.
+                // First register the cancellation callback. It responds by writing the native cancel flag.
                 registration = cancellationToken.Register(() =>
                 {
                     _logger?.Normal(0, "Cancellation requested → setting native cancel flag.", "VideoMemoryTaskWrapper");
@@ -102,7 +102,7 @@ namespace BrataLio
                 // held for the length of the test.
                 final = await Task.Run(() =>
                 {
-                    var resultPtr = RunNonFusionVideoMemoryTest(cstProgCallback, cancelPtr);
+                    var resultPtr = RunNonFusionVideoMemoryTest(videoMemoryProgCallback, cancelPtr);
                     return Marshal.PtrToStringUni(resultPtr);
                 });
             }
@@ -147,18 +147,18 @@ namespace BrataLio
                     // A numeric returnCode that does not fit in an int makes GetInt32 throw, which
                     // sends the whole result to the parse-failure branch.
                     if (rcEl.ValueKind == JsonValueKind.Number)
-                        errorCodeForIntel = rcEl.GetInt32();
+                        returnCode = rcEl.GetInt32();
                     else if (rcEl.ValueKind == JsonValueKind.String && int.TryParse(rcEl.GetString(), out var parsedRc))
-                        errorCodeForIntel = parsedRc;
+                        returnCode = parsedRc;
                     else
-                        errorCodeForIntel = -1;
+                        returnCode = -1;
                 }
                 else
-                    errorCodeForIntel = -1;
+                    returnCode = -1;
 
-                _logger?.Normal(errorCodeForIntel, "Video Memory Test completed with result: " + final, "VideoMemoryTaskWrapper");
+                _logger?.Normal(returnCode, "Video Memory Test completed with result: " + final, "VideoMemoryTaskWrapper");
                 // Parse other fields
-                bool success = root.TryGetProperty("success", out var succesEl) && succesEl.GetBoolean();
+                bool success = root.TryGetProperty("success", out var successEl) && successEl.GetBoolean();
                 returnMessage = root.TryGetProperty("message", out var msgEl) ? (msgEl.GetString() ?? string.Empty) : string.Empty;
                 var state = root.TryGetProperty("state", out var stateEl) ? (stateEl.GetString() ?? "UNKNOWN") : "UNKNOWN";
                 int progressInt = root.TryGetProperty("progress", out var prEl) ? prEl.GetInt32() : 0;
@@ -167,16 +167,14 @@ namespace BrataLio
                 
                 if (root.TryGetProperty("videoData", out var vidDataEl))
                 { //  only for Memory test
-                    { 
-                        videoDataString = vidDataEl.GetRawText();
-                    }
+                    videoDataString = vidDataEl.GetRawText();
                 }
 
                 taskResult = new VideoMemoryTaskResult
                 {
                     Success = success,
                     Message = returnMessage,
-                    ReturnCode = errorCodeForIntel,
+                    ReturnCode = returnCode,
                     ReturnLogMessage = returnLogMessage,
                     State = state,
                     Progress = progressInt,
@@ -218,7 +216,7 @@ namespace BrataLio
             catch (Exception ex)
             {
                 _logger?.Error(0, $"Error parsing Video Memory Test JSON: {ex.Message}", "VideoMemoryTaskWrapper");
-                errorCodeForIntel = -1;
+                returnCode = -1;
                 returnMessage = "Failed to parse native test result in the test wrapper.";
                 // An empty or unparseable native result is reported as Skipped, not Failed.
                 cdxStatus = StatusId.Skipped;
@@ -226,7 +224,7 @@ namespace BrataLio
                 {
                     Success = false,
                     Message = returnMessage,
-                    ReturnCode = errorCodeForIntel,
+                    ReturnCode = returnCode,
                     State = "ERROR",
                     Progress = 0
                 };
@@ -235,24 +233,24 @@ namespace BrataLio
         catch (Exception ex)
         {
             _logger?.Error(0, $"Exception occurred in ExecuteAsync - Error to start Video Memory Test: {ex.Message}", "VideoMemoryTaskWrapper");
-            errorCodeForIntel = -1;
+            returnCode = -1;
             returnMessage = "Test not able to start";
             cdxStatus = StatusId.Failed;
             taskResult = new VideoMemoryTaskResult
             {
                 Success = false,
                 Message = returnMessage,
-                ReturnCode = errorCodeForIntel,
+                ReturnCode = returnCode,
                 State = "ERROR",
                 Progress = 0
             };
         }
         return new DecoupledVideoMemoryDiagnostic.VideoMemoryTaskResponse(
-            (ITaskMetaData)videoMemoryMetaData,
-            _startTime,
+            videoMemoryMetaData,
+            startTime,
             endTime,
             cdxStatus,
-            errorCodeForIntel,
+            returnCode,
             returnMessage,
             taskResult,
             "",  // ScanCode
