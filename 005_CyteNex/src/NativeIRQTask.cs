@@ -62,8 +62,8 @@ namespace CyteNex
       {
          _logger.Normal(0, "NICIRQTest - Enter to ExecuteAsync ");
 
-         DateTime _startTime = DateTime.UtcNow;
-         DateTime _endTime = DateTime.UtcNow;
+         DateTime startTime = DateTime.UtcNow;
+         DateTime endTime = DateTime.UtcNow;
          StatusId taskStatus = StatusId.ExecutionError;
          int returnCode = -1;
          string returnMessage = "Unknown";
@@ -72,7 +72,7 @@ namespace CyteNex
          NICResult nicResult = new NICResult();
 
          // Non-null is guaranteed by the constructor, which throws on a null input.
-         var _nicDevIndexNumber = _nicTaskInput!.DeviceIndexNumber;
+         var nicDevIndexNumber = _nicTaskInput!.DeviceIndexNumber;
 
          // Choose response metadata type based on the device type
          ITaskMetaData responseTaskMetaData;
@@ -86,14 +86,14 @@ namespace CyteNex
             responseTaskMetaData = new NICWirelessIRQTaskMetaData();
          }
 
-         _logger.Normal(0, "NICIRQTest - NIC Device IndexNUmber : " + _nicDevIndexNumber);
+         _logger.Normal(0, "NICIRQTest - NIC Device IndexNUmber : " + nicDevIndexNumber);
 
          try
          {
             _logger.Normal(0, "NICIRQTest - NIC IRQ Test started executing ");
 
-            _startTime = DateTime.UtcNow;
-            _logger.Normal(0, $"NICIRQTest - Start Time of the test : {_startTime}");
+            startTime = DateTime.UtcNow;
+            _logger.Normal(0, $"NICIRQTest - Start Time of the test : {startTime}");
 
             // A null progress sink is allowed; reports are then dropped.
             ProgressCallback nicProgCallback = (p) =>
@@ -130,7 +130,7 @@ namespace CyteNex
                // Runs on a pool thread because the native call blocks until the test ends.
                nativeTestResult = await Task.Run(() =>
                   Marshal.PtrToStringUni(
-                     NativeIRQTestFunc(_nicDevIndexNumber, nicProgCallback, cancel)) ?? string.Empty);
+                     NativeIRQTestFunc(nicDevIndexNumber, nicProgCallback, cancel)) ?? string.Empty);
 
                _logger.Normal(0, "NICIRQTest - Test Executed, Result from Native C++ dll : " + nativeTestResult);
             }
@@ -156,8 +156,8 @@ namespace CyteNex
                }
             }
 
-            _endTime = DateTime.UtcNow;
-            _logger.Normal(0, $"NICIRQTest - End Time of the test : {_endTime}");
+            endTime = DateTime.UtcNow;
+            _logger.Normal(0, $"NICIRQTest - End Time of the test : {endTime}");
 
             try
             {
@@ -169,8 +169,8 @@ namespace CyteNex
                   // becomes -1.
                   if (returnCodeElem.ValueKind == JsonValueKind.Number)
                      returnCode = returnCodeElem.GetInt32();
-                  else if (returnCodeElem.ValueKind == JsonValueKind.String && int.TryParse(returnCodeElem.GetString(), out var val2))
-                     returnCode = val2;
+                  else if (returnCodeElem.ValueKind == JsonValueKind.String && int.TryParse(returnCodeElem.GetString(), out var parsedReturnCode))
+                     returnCode = parsedReturnCode;
                   else
                      returnCode = -1;
                }
@@ -271,13 +271,13 @@ namespace CyteNex
          }
          return new IRQTaskResponse(
             responseTaskMetaData,
-            _startTime,
-            _endTime,
+            startTime,
+            endTime,
             returnCode,
             returnMessage,
             taskStatus,
             nicResult,
-            _nicDevIndexNumber,
+            nicDevIndexNumber,
             _nicTaskInput.DUID!,
             String.Empty,
             String.Empty,

@@ -59,15 +59,15 @@ namespace CyteNex
       {
          _logger.Normal(0, "NICPingTest - Enter to ExecuteAsync ");
 
-         DateTime _startTime = DateTime.UtcNow;
-         DateTime _endTime = DateTime.UtcNow;
+         DateTime startTime = DateTime.UtcNow;
+         DateTime endTime = DateTime.UtcNow;
          StatusId taskStatus = StatusId.ExecutionError;
          int returnCode = -1;
          string returnMessage = "Unknown";
 
 
          NICResult nicResult = new NICResult();
-         var _nicDevIndexNumber = _nicTaskInput!.DeviceIndexNumber;
+         var nicDevIndexNumber = _nicTaskInput!.DeviceIndexNumber;
 
          // Choose response metadata type based on the device type
          ITaskMetaData responseTaskMetaData;
@@ -94,14 +94,14 @@ namespace CyteNex
          // Serialize to JSON
          string jsonInput = JsonSerializer.Serialize(testInput);
 
-         _logger.Normal(0, "NICPingTest - NIC Device IndexNUmber : " + _nicDevIndexNumber);
+         _logger.Normal(0, "NICPingTest - NIC Device IndexNUmber : " + nicDevIndexNumber);
 
          try
          {
             _logger.Normal(0, "NICPingTest - NIC Ping Test started executing ");
 
-            _startTime = DateTime.UtcNow;
-            _logger.Normal(0, $"NICPingTest - Start Time of the test : {_startTime}");
+            startTime = DateTime.UtcNow;
+            _logger.Normal(0, $"NICPingTest - Start Time of the test : {startTime}");
 
             ProgressCallback nicProgCallback = (p) =>
             {
@@ -160,8 +160,8 @@ namespace CyteNex
                }
             }
 
-            _endTime = DateTime.UtcNow;
-            _logger.Normal(0, $"NICPingTest - End Time of the test : {_endTime}");
+            endTime = DateTime.UtcNow;
+            _logger.Normal(0, $"NICPingTest - End Time of the test : {endTime}");
 
             try
             {
@@ -171,8 +171,8 @@ namespace CyteNex
                {
                   if (returnCodeElem.ValueKind == JsonValueKind.Number)
                      returnCode = returnCodeElem.GetInt32();
-                  else if (returnCodeElem.ValueKind == JsonValueKind.String && int.TryParse(returnCodeElem.GetString(), out var val2))
-                     returnCode = val2;
+                  else if (returnCodeElem.ValueKind == JsonValueKind.String && int.TryParse(returnCodeElem.GetString(), out var parsedReturnCode))
+                     returnCode = parsedReturnCode;
                   else
                      returnCode = -1;
                }
@@ -271,13 +271,13 @@ namespace CyteNex
          }
          return new PingTaskResponse(
             responseTaskMetaData,
-            _startTime,
-            _endTime,
+            startTime,
+            endTime,
             returnCode,
             returnMessage,
             taskStatus,
             nicResult,
-            _nicDevIndexNumber,
+            nicDevIndexNumber,
             _nicTaskInput.DUID!,
             String.Empty,
             String.Empty,

@@ -66,14 +66,14 @@ namespace CyteNex
             _logger.Normal(0, $"NICROMTest - Enter to ExecuteAsync ");
 
             // Initialize variables to default vales 
-            DateTime _startTime = DateTime.UtcNow;
-            DateTime _endTime = DateTime.UtcNow;
-            StatusId _statusId = StatusId.Failed; // Default value
+            DateTime startTime = DateTime.UtcNow;
+            DateTime endTime = DateTime.UtcNow;
+            StatusId statusId = StatusId.Failed; // Default value
 
-            int _returnCode = -1; // Default value
-            string _returnMessage = "Unknown";
-            NICResult _result = new NICResult();
-            int _nicDevIndexNumber = _nicTaskInput.DeviceIndexNumber;
+            int returnCode = -1; // Default value
+            string returnMessage = "Unknown";
+            NICResult result = new NICResult();
+            int nicDevIndexNumber = _nicTaskInput.DeviceIndexNumber;
 
             // Initialize Response.MetaData with nic Information of the device under test
             ITaskMetaData responseTaskMetaData;
@@ -110,13 +110,13 @@ namespace CyteNex
                 _logger.Error(0, $"NICROMTest - JsonSerializer Failed with error  : {ex.Message}");
             }
 
-            _logger.Normal(0, $"NICROMTest - NIC Device IndexNUmber : {_nicDevIndexNumber.ToString()}Native C++ input : {jsonInput}");
+            _logger.Normal(0, $"NICROMTest - NIC Device IndexNUmber : {nicDevIndexNumber}Native C++ input : {jsonInput}");
             // Call native C++ function with input and capture return code
             try
             {
                 _logger.Normal(0, $"NICROMTest - NIC ROM Test started executing ");
-                _startTime = DateTime.UtcNow;
-                _logger.Normal(0, $"NICROMTest - Start Time of the test : {_startTime}");
+                startTime = DateTime.UtcNow;
+                _logger.Normal(0, $"NICROMTest - Start Time of the test : {startTime}");
 
                 // Runs on whatever thread the native code calls back on. A null progress sink
                 // silently drops updates.
@@ -178,8 +178,8 @@ namespace CyteNex
                         delegateHandle.Free();
                 }
 
-                _endTime = DateTime.UtcNow;
-                _logger.Normal(0, $"NICROMTest - End Time of the test : {_endTime}");
+                endTime = DateTime.UtcNow;
+                _logger.Normal(0, $"NICROMTest - End Time of the test : {endTime}");
 
                 // Parse JSON result and safely assign values
                 try
@@ -196,24 +196,24 @@ namespace CyteNex
                     {
                         if (returnCodeProp.ValueKind == System.Text.Json.JsonValueKind.Number)
                         {
-                            _returnCode = returnCodeProp.GetInt32();
+                            returnCode = returnCodeProp.GetInt32();
                         }
                         else if (returnCodeProp.ValueKind == System.Text.Json.JsonValueKind.String &&
                                  int.TryParse(returnCodeProp.GetString(), out int parsedCode))
                         {
-                            _returnCode = parsedCode;
+                            returnCode = parsedCode;
                         }
                         else
                         {
-                            _returnCode = -1;
+                            returnCode = -1;
                         }
                     } else
                     {
-                        _returnCode = -1;
+                        returnCode = -1;
                     }
-                    _logger.Normal(0, $"NICROMTest - Test Result/Return Code : {_returnCode.ToString()}");
+                    _logger.Normal(0, $"NICROMTest - Test Result/Return Code : {returnCode}");
 
-                    _returnMessage = nativeResult.TryGetProperty("returnMessage", out var messageProp)
+                    returnMessage = nativeResult.TryGetProperty("returnMessage", out var messageProp)
                         ? messageProp.GetString() ?? string.Empty
                         : string.Empty;
 
@@ -228,45 +228,45 @@ namespace CyteNex
                         : 0;
 
                     // Success depends on returnCode or a completed state
-                    bool isSuccess = (_returnCode == 277995714 || parsedState == ExcecutionState.COMPLETE.ToString());
+                    bool isSuccess = (returnCode == 277995714 || parsedState == ExcecutionState.COMPLETE.ToString());
 
-                    _result = new NICResult
+                    result = new NICResult
                     {
                         Success = isSuccess,
-                        Message = _returnMessage,
-                        ReturnCode = _returnCode,
+                        Message = returnMessage,
+                        ReturnCode = returnCode,
                         State = parsedState,
                         Progress = parsedProgress
                     };
 
-                    _logger.Normal(0, $"NICROMTest - Storage Result : {System.Text.Json.JsonSerializer.Serialize<NICResult>(_result)}");
+                    _logger.Normal(0, $"NICROMTest - Storage Result : {System.Text.Json.JsonSerializer.Serialize<NICResult>(result)}");
 
                     // State-based status mapping
                     if (isSuccess)
                     {
-                        _statusId = StatusId.Completed; // Hard success
+                        statusId = StatusId.Completed; // Hard success
                     }
-                    else if (string.Equals(parsedState, ExcecutionState.CANCELLED.ToString(), StringComparison.OrdinalIgnoreCase) || _returnCode == 477995800)
-                        _statusId = StatusId.Cancelled;
+                    else if (string.Equals(parsedState, ExcecutionState.CANCELLED.ToString(), StringComparison.OrdinalIgnoreCase) || returnCode == 477995800)
+                        statusId = StatusId.Cancelled;
                     else if (string.Equals(parsedState, ExcecutionState.ERROR.ToString(), StringComparison.OrdinalIgnoreCase))
-                        _statusId = StatusId.Failed;
+                        statusId = StatusId.Failed;
                     else if (string.Equals(parsedState, ExcecutionState.EXECUTING.ToString(), StringComparison.OrdinalIgnoreCase))
-                        _statusId = StatusId.RuntimeError;
+                        statusId = StatusId.RuntimeError;
                     else
-                        _statusId = StatusId.Failed;
+                        statusId = StatusId.Failed;
                 }
                 catch (Exception ex)
                 {
                     _logger.Error(0, $"NICROMTest - Error to parsing NIC ROM Result JSON: {ex.Message + " \n " + "Native Test result is : " + final}");
                     // Fixed code that marks a native result the wrapper could not parse.
-                    _returnCode = 777995826; // Wrong return Code from Native PPAPI
-                    _returnMessage = "Failed to parse native test result in the test wrapper.";
-                    _statusId = StatusId.Failed;
-                    _result = new NICResult
+                    returnCode = 777995826; // Wrong return Code from Native PPAPI
+                    returnMessage = "Failed to parse native test result in the test wrapper.";
+                    statusId = StatusId.Failed;
+                    result = new NICResult
                     {
                         Success = false,
-                        Message = _returnMessage,
-                        ReturnCode = _returnCode,
+                        Message = returnMessage,
+                        ReturnCode = returnCode,
                         State = ExcecutionState.ERROR.ToString(),
                         Progress = 0
                     };
@@ -277,20 +277,20 @@ namespace CyteNex
                 _logger.Error(0, $"NICROMTest - Error to Start the NIC ROM Test: {ex.Message}");
                 // Reached when the native call, or setup before the parse step, throws, for example
                 // while allocating handles.
-                _returnCode = 477995800;
-                _returnMessage = "Test Not able to Start";
-                _statusId = StatusId.Failed;
-                _result = new NICResult
+                returnCode = 477995800;
+                returnMessage = "Test Not able to Start";
+                statusId = StatusId.Failed;
+                result = new NICResult
                 {
                     Success = false,
-                    Message = _returnMessage,
-                    ReturnCode = _returnCode,
+                    Message = returnMessage,
+                    ReturnCode = returnCode,
                     State = ExcecutionState.ERROR.ToString(),
                     Progress = 0
                 };
-            };
+            }
             // The two trailing empty strings and the null are passed as they stand.
-            return new ROMTaskResponse(responseTaskMetaData, _startTime, _endTime, _returnCode, _returnMessage, _statusId, _result, _nicDevIndexNumber, _nicTaskInput.DUID, "", "", null);
+            return new ROMTaskResponse(responseTaskMetaData, startTime, endTime, returnCode, returnMessage, statusId, result, nicDevIndexNumber, _nicTaskInput.DUID, "", "", null);
         }
     }
 }

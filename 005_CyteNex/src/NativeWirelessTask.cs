@@ -127,18 +127,18 @@ namespace CyteNex
                 ? "WirelessStressTest" 
                 : "WirelessModuleTest";
 
-            DateTime _startTime = DateTime.UtcNow;
-            DateTime _endTime = DateTime.UtcNow;
-            StatusId _statusId = StatusId.Failed;
-            int _resultCode = -1;
-            string _resultMessage = "Unkanown";
-            NICResult _nicResult = new NICResult();
+            DateTime startTime = DateTime.UtcNow;
+            DateTime endTime = DateTime.UtcNow;
+            StatusId statusId = StatusId.Failed;
+            int resultCode = -1;
+            string resultMessage = "Unkanown";
+            NICResult nicResult = new NICResult();
 
             try
             {
                 _logger?.Normal(0, $"{testTypeName} - Test started executing");
-                _startTime = DateTime.UtcNow;
-                _logger?.Normal(0, $"{testTypeName} - Start Time: {_startTime}");
+                startTime = DateTime.UtcNow;
+                _logger?.Normal(0, $"{testTypeName} - Start Time: {startTime}");
 
                 // Assign input
                 _wirelessNICInfo = input;
@@ -185,7 +185,7 @@ namespace CyteNex
                     registration = cancellationToken.Register(() =>
                     {
                         _logger?.Normal(0, $"{testTypeName} - Cancellation requested → setting native cancel flag.");
-                        _endTime = DateTime.UtcNow;
+                        endTime = DateTime.UtcNow;
                         Marshal.WriteByte(cancel, 0, 1);
                     });
 
@@ -206,8 +206,8 @@ namespace CyteNex
                         delegateHandle.Free();
                 }
 
-                _endTime = DateTime.UtcNow;
-                _logger?.Normal(0, $"{testTypeName} - End Time: {_endTime}");
+                endTime = DateTime.UtcNow;
+                _logger?.Normal(0, $"{testTypeName} - End Time: {endTime}");
 
                 // Parse native result JSON
                 try
@@ -215,34 +215,34 @@ namespace CyteNex
                     using var nativeDocument = System.Text.Json.JsonDocument.Parse(final);
                     var nativeResult = nativeDocument.RootElement;
 
-                    // _resultCode is still -1 at this point, so this log entry is written with
+                    // resultCode is still -1 at this point, so this log entry is written with
                     // that value.
-                    _logger?.Normal(_resultCode, $"{testTypeName} - Test completed with result: " + final);
+                    _logger?.Normal(resultCode, $"{testTypeName} - Test completed with result: " + final);
 
                     // Parse return code
                     if (nativeResult.TryGetProperty("returnCode", out var returnCodeProp))
                     {
                         if (returnCodeProp.ValueKind == System.Text.Json.JsonValueKind.Number)
                         {
-                            _resultCode = returnCodeProp.GetInt32();
+                            resultCode = returnCodeProp.GetInt32();
                         }
                         else if (returnCodeProp.ValueKind == System.Text.Json.JsonValueKind.String 
                                  && int.TryParse(returnCodeProp.GetString(), out int parsedCode))
                         {
-                            _resultCode = parsedCode;
+                            resultCode = parsedCode;
                         }
                         else
                         {
-                            _resultCode = -1;
+                            resultCode = -1;
                         }
                     }
                     else
                     {
-                        _resultCode = -1;
+                        resultCode = -1;
                     }
 
                     // Parse message
-                    _resultMessage = nativeResult.TryGetProperty("message", out var messageProp)
+                    resultMessage = nativeResult.TryGetProperty("message", out var messageProp)
                         ? messageProp.GetString() ?? string.Empty
                         : string.Empty;
 
@@ -267,7 +267,7 @@ namespace CyteNex
                                 : string.Empty);
 
                         _logger?.Normal(0, $"{testTypeName} - NIC Object data: {System.Text.Json.JsonSerializer.Serialize<NICTestData>(nicData)}");
-                        _nicResult.NICTestData = nicData;
+                        nicResult.NICTestData = nicData;
                     }
                     catch (Exception jsonEx)
                     {
@@ -275,39 +275,36 @@ namespace CyteNex
                     }
 
                     // Determine success based on mode
-                    bool isSuccess = DetermineSuccess(_resultCode, _testMode);
+                    bool isSuccess = DetermineSuccess(resultCode, _testMode);
 
                     // Map status based on result code and state
-                    _statusId = MapToStatusId(isSuccess, parsedState, _resultCode);
+                    statusId = MapToStatusId(isSuccess, parsedState, resultCode);
 
-                    _logger?.Normal(0, $"{testTypeName} - Parsed NIC Result: {System.Text.Json.JsonSerializer.Serialize<NICResult>(_nicResult)}");
-
-                    // Determine status based on result code and state
-                    _statusId = MapToStatusId(isSuccess, parsedState, _resultCode);
+                    _logger?.Normal(0, $"{testTypeName} - Parsed NIC Result: {System.Text.Json.JsonSerializer.Serialize<NICResult>(nicResult)}");
 
                     // Set NIC result with from Wrapper testTypeName/testType information
-                    _nicResult = new NICResult
+                    nicResult = new NICResult
                     {
-                        Message = _resultMessage,
-                        ReturnCode = _resultCode,
+                        Message = resultMessage,
+                        ReturnCode = resultCode,
                         State = parsedState,
                         Progress = progressVal,
                         Success = isSuccess,
-                        NICTestData = _nicResult.NICTestData // Preserve nicData
+                        NICTestData = nicResult.NICTestData // Preserve nicData
                     };
                 }
                 catch (Exception ex)
                 {
                     _logger?.Error(0, $"{testTypeName} - Error parsing Result JSON: {ex.Message}\nNative Test result: {final}");
-                    _resultCode = 777995826;
-                    _resultMessage = "Failed to parse native test result in the test wrapper.";
-                    _statusId = StatusId.Failed;
+                    resultCode = 777995826;
+                    resultMessage = "Failed to parse native test result in the test wrapper.";
+                    statusId = StatusId.Failed;
                     // Error results carry zeroed ping data so callers always get a non-null
                     // NICTestData on failure paths.
-                    _nicResult = new NICResult
+                    nicResult = new NICResult
                     {
-                        Message = _resultMessage,
-                        ReturnCode = _resultCode,
+                        Message = resultMessage,
+                        ReturnCode = resultCode,
                         State = ExcecutionState.ERROR.ToString(),
                         Progress = 0,
                         NICTestData = new NICTestData
@@ -325,13 +322,13 @@ namespace CyteNex
             catch (Exception ex)
             {
                 _logger?.Error(0, $"{testTypeName} - Error starting test: {ex.Message}");
-                _resultCode = 477995800;
-                _resultMessage = "Test not able to start";
-                _statusId = StatusId.Failed;
-                _nicResult = new NICResult
+                resultCode = 477995800;
+                resultMessage = "Test not able to start";
+                statusId = StatusId.Failed;
+                nicResult = new NICResult
                 {
-                    Message = _resultMessage,
-                    ReturnCode = _resultCode,
+                    Message = resultMessage,
+                    ReturnCode = resultCode,
                     State = ExcecutionState.ERROR.ToString(),
                     Progress = 0,
                     NICTestData = new NICTestData
@@ -352,12 +349,12 @@ namespace CyteNex
                 _logger?.Normal(0, $"{testTypeName} - Module Test specific handling can be done here if needed.");
                 return new WirelessModuleTaskResponse(
                             MetaData,
-                            _startTime,
-                            _endTime,
-                            _resultCode,
-                            _resultMessage,
-                            _statusId,
-                            _nicResult,
+                            startTime,
+                            endTime,
+                            resultCode,
+                            resultMessage,
+                            statusId,
+                            nicResult,
                             _nicDevice.DeviceName,
                             _nicDevice.DUID ?? string.Empty,
                             string.Empty,
@@ -368,12 +365,12 @@ namespace CyteNex
             {
                 return new WirelessStressTaskResponse(
                             MetaData,
-                            _startTime,
-                            _endTime,
-                            _resultCode,
-                            _resultMessage,
-                            _statusId,
-                            _nicResult,
+                            startTime,
+                            endTime,
+                            resultCode,
+                            resultMessage,
+                            statusId,
+                            nicResult,
                             _nicDevice.DeviceName,
                             _nicDevice.DUID ?? string.Empty,
                             string.Empty,
