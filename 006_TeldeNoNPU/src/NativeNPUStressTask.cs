@@ -41,7 +41,7 @@ namespace TeldeNoNPU
         /// can still choose which file it loads.
         /// </summary>
         [DllImport("HPCDXTestsNPU.dll", EntryPoint = "RunNonFusionNPUStressTest", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-        public static extern IntPtr RunNonFusionNPUStressTest(string jsonInput, ProgressCallback cstProgCallback, IntPtr cancelFlag);
+        public static extern IntPtr RunNonFusionNPUStressTest(string jsonInput, ProgressCallback npuProgCallback, IntPtr cancelFlag);
 
         [DllImport("HPCDXTestsNPU.dll", EntryPoint = "SetNPUDependencyPath", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.I1)]
@@ -149,12 +149,12 @@ namespace TeldeNoNPU
         {
             _logger?.Normal((int)StatusId.Default, $"Entered ExecuteAsync() method with NPU Stress Test Duration: {input.DurationInSeconds} seconds", "NPUStressTaskWrapper");
             // Taken before dependency setup, so the reported start time includes it.
-            var _startTime = DateTime.UtcNow;
+            var startTime = DateTime.UtcNow;
 
             EnsureNPUDependenciesLoaded(input.DependencyPath);
 
             // Prepare unmanaged callback delegate
-            var cstProgCallback = new ProgressCallback((p) =>
+            var npuProgCallback = new ProgressCallback((p) =>
             {
                 try
                 {
@@ -168,7 +168,7 @@ namespace TeldeNoNPU
 
             // Keeps the delegate reachable while native code may still call it; it is freed only
             // after the native call has returned.
-            GCHandle delegateHandle = GCHandle.Alloc(cstProgCallback);
+            GCHandle delegateHandle = GCHandle.Alloc(npuProgCallback);
             string final = string.Empty;
 
             // Prepare cancellation handling.
@@ -195,11 +195,10 @@ namespace TeldeNoNPU
                 // Run native NPU stress test on a background thread so the UI/host stays responsive.
                 final = await Task.Run(() =>
                 {
-                    IntPtr resPtr = RunNonFusionNPUStressTest(jsonInput, cstProgCallback, cancel);
+                    IntPtr resPtr = RunNonFusionNPUStressTest(jsonInput, npuProgCallback, cancel);
                     // Null or an unreadable pointer leaves final empty or throws, and the parse
                     // step then reports the wrapper failure code.
-                    string returnValue1 = Marshal.PtrToStringUni(resPtr);
-                    return returnValue1;
+                    return Marshal.PtrToStringUni(resPtr);
                 });
             }
             catch (Exception ex)
@@ -215,7 +214,7 @@ namespace TeldeNoNPU
                 if (delegateHandle.IsAllocated) delegateHandle.Free();
             }
 
-            var _endTime = DateTime.UtcNow;
+            var endTime = DateTime.UtcNow;
             var resultStatus = StatusId.Default;
             int resultCode = -1;
             string resultMessage = "Unknown";
@@ -256,7 +255,7 @@ namespace TeldeNoNPU
                 {
                     resultCode = -1;
                 }
-                _logger?.Normal((int)resultCode, "NPU Stress Test completed with result: " + final, "NPUStressTaskWrapper");
+                _logger?.Normal(resultCode, "NPU Stress Test completed with result: " + final, "NPUStressTaskWrapper");
 
                 resultMessage = root.TryGetProperty("returnMessage", out var rm) ? rm.GetString() ?? "" : "";
                 var state = root.TryGetProperty("state", out var stEl) ? stEl.GetString() ?? "UNKNOWN" : "UNKNOWN";
@@ -309,8 +308,8 @@ namespace TeldeNoNPU
             // The same shared metadata instance is passed with every response.
             return new NPUStressTaskResponse(
                 npuStressMetaData,
-                _startTime,
-                _endTime,
+                startTime,
+                endTime,
                 resultStatus,
                 resultCode,
                 resultMessage,

@@ -29,7 +29,7 @@ public class ManagedAMDNPUStressTask : ICDXTask<NPUStressTestInput, NPUStressTas
     /// Not readonly: ExecuteAsync may swap it for the 1x4 overlay, and that choice sticks for later
     /// runs on the same instance.
     /// </summary>
-    private string XCLBIN_FILE = "AMD_AIE2P_Nx4_Overlay.xclbin";
+    private string _xclbinFile = "AMD_AIE2P_Nx4_Overlay.xclbin";
     private DateTime _startTime;
     private int _cancelFlag = 0;
 
@@ -91,15 +91,15 @@ public class ManagedAMDNPUStressTask : ICDXTask<NPUStressTestInput, NPUStressTas
             // case-sensitive. "Unknown CPU" keeps the default overlay.
             if (cpuName.Contains("8845HS") || cpuName.Contains("Phoenix") || cpuName.Contains("Hawk"))
             {
-                XCLBIN_FILE = "1x4.xclbin";
+                _xclbinFile = "1x4.xclbin";
             }
-            _logger?.Normal(0, $"CPU detected: {cpuName}. Using XCLBIN: {XCLBIN_FILE}", "ManagedAMDNPUStress");
+            _logger?.Normal(0, $"CPU detected: {cpuName}. Using XCLBIN: {_xclbinFile}", "ManagedAMDNPUStress");
 
             // Initialize the managed AMD inference engine
             using var inferenceEngine = new AMDInferenceEngine(_logger);
             // The engine is disposed when the try block ends, which happens only after the stress
             // loop has finished with it.
-            inferenceEngine.Initialize(dataDir, MODEL_FILE, CONFIG_FILE, XCLBIN_FILE, IMAGE_FILE);
+            inferenceEngine.Initialize(dataDir, MODEL_FILE, CONFIG_FILE, _xclbinFile, IMAGE_FILE);
 
             _logger?.Normal(0, "AMD NPU Session initialized successfully", "ManagedAMDNPUStress");
 
